@@ -36,7 +36,7 @@ namespace MOCommunicator
             List<SiteInfo> sites = new List<SiteInfo>();
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(CommonAPI.AllConstants.GraphUrl);
                 var request = new RestRequest("/v1.0/sites?search=*", Method.Get);
                 request.AddHeader("Authorization", "Bearer " + token);
 
@@ -153,7 +153,7 @@ namespace MOCommunicator
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(CommonAPI.AllConstants.GraphUrl);
 
                 // 1. Build URL
                 string url = $"/v1.0/sites/{siteId}/drives/{driveId}/root/children";
@@ -198,7 +198,7 @@ namespace MOCommunicator
         {
         
             List<string> resultList = new List<string>();
-            var client = new RestSharp.RestClient("https://graph.microsoft.com");
+            var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl);
             resultList.Add("SiteId: " + siteid);
 
             string sharepointPath = siteName + "_backup";
@@ -332,7 +332,7 @@ namespace MOCommunicator
         {
             List<PageDetail> result = new List<PageDetail>();
 
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(CommonAPI.AllConstants.GraphUrl);
 
             // 1️⃣ Build Request
             var request = new RestRequest("/v1.0/sites/" + siteid + "/pages", Method.Get);
@@ -385,7 +385,7 @@ namespace MOCommunicator
         /// </summary>
         public async Task<(long Size, string DownloadUrl, string FileName)> GetFileDetailsAsync(string token, string driveId, string fileId)
         {
-            var client = new RestSharp.RestClient("https://graph.microsoft.com");
+            var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl);
             var request = new RestRequest("/v1.0/drives/" + driveId + "/items/" + fileId, Method.Get);
             request.AddHeader("Authorization", "Bearer " + token);
 
@@ -559,7 +559,7 @@ namespace MOCommunicator
         {
             try
             {
-                var client = new RestSharp.RestClient("https://graph.microsoft.com/v1.0");
+                var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl + "/v1.0");
                 string apiUrl = $"drives/{driveId}/items/{fileId}/content";
 
                 var request = new RestRequest(apiUrl, Method.Get);
@@ -648,7 +648,7 @@ namespace MOCommunicator
         {
             try
             {
-                var client = new RestSharp.RestClient("https://graph.microsoft.com/v1.0");
+                var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl + "/v1.0");
                 string apiUrl;
 
                 if (!string.IsNullOrEmpty(versionId))
@@ -699,7 +699,7 @@ namespace MOCommunicator
         public async Task<List<ItemDetails>> GetSharePointItemsAsync(string token, string siteId, string driverId, String folderId)
         {
             List<ItemDetails> result = new List<ItemDetails>();
-            var client = new RestSharp.RestClient("https://graph.microsoft.com");
+            var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl);
             try
             {
                 // 1️⃣ Get Drives to identify "Documents" library
@@ -775,7 +775,7 @@ namespace MOCommunicator
         public async Task<List<(string Id, string Name)>> GetDrivesAsync(string token, string siteUrl)
         {
             var result = new List<(string Id, string Name)>();
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(CommonAPI.AllConstants.GraphUrl);
             var siteRequest = new RestRequest("/v1.0/sites/" + siteUrl, Method.Get);
             siteRequest.AddHeader("Authorization", "Bearer " + token);
             var siteResponse = await client.ExecuteAsync(siteRequest);
