@@ -110,6 +110,7 @@ namespace EnumOneDrive
             // This handler is keyed by the job id and is what the stop checks before each user and
             // at each folder level consult.
             m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, objJob.Id);
+            m_CExeHandler = m_objExecutionHandler;
             // 🔹 Execution Status Tracking
 
             for (int i = 0; i < objJob.OneDriveUsersList.Count; i++)
@@ -223,6 +224,7 @@ namespace EnumOneDrive
                 {
                     try
                     {
+                        objMappingService.UpdateStatus(objJob.Id, userID.Id, TypeEnum.OneDrive, StatusEnum.Backingup, null);
                         var UID = new User
                         {
                             UserId = userID.Id,
@@ -242,7 +244,6 @@ namespace EnumOneDrive
                         // Write final status in UI
                         fileProgressStatusService.Write(initialStatus, true);
 
-                        objMappingService.UpdateStatus(objJob.Id, userID.Id, TypeEnum.OneDrive, StatusEnum.Backingup, null);
                         // Releasing in finally frees the slot even if UserDrive or a status write
                         // throws.
                         m_SemaphoreForUsersControl.Release();
@@ -269,7 +270,7 @@ namespace EnumOneDrive
                 // Kept in a field because folder listings and DownloadLargeFileInChunks build
                 // their OneDriveOperations from this field, not from the local variable.
                 m_objTokenHandler = _TH;
-                string token = _TH.GetToken(out error);
+                string token = _TH.GetToken(ref error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[Error]: {error}", 261, "UserDrive");
@@ -279,9 +280,9 @@ namespace EnumOneDrive
                 // 3. Destination Path
                 string destinationPath = UserID.onedesitinatioonpath;
                 // The folder name is "OneDrive_Backup" plus local time as yyyyMMdd_HHmmss, so
-                // every run gets a new folder. The \\?\ prefix lets later paths in this tree
-                // exceed the usual Windows length limit.
-                string userRootPath = @"\\?\" + Path.Combine(destinationPath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+                // every run gets a new folder. On Windows the \\?\ prefix lets later paths in
+                // this tree exceed the usual length limit.
+                string userRootPath = (OperatingSystem.IsWindows() ? @"\\?\" : "") + Path.Combine(destinationPath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                 // 4. Fetch Root Items
                 List<OneDriveOperations.ItemDetails> rootItems = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler).GetItems("", userID, out error);
                 if (!string.IsNullOrEmpty(error))
@@ -498,8 +499,8 @@ namespace EnumOneDrive
         }
 
         /// <summary>
-        /// Joins a parent path and an item name, then returns an absolute path with the \\?\
-        /// prefix. Both paths are resolved without the prefix and compared ignoring case. For
+        /// Joins a parent path and an item name, then returns an absolute path, with the \\?\
+        /// prefix on Windows. Both paths are resolved without the prefix and compared ignoring case. For
         /// example, parent D:\P with name "..\x" resolves to D:\x and throws. The name "." resolves
         /// to D:\P itself, which lacks the trailing separator, so it throws too.
         /// </summary>
@@ -529,8 +530,8 @@ namespace EnumOneDrive
                 combined = Path.GetFullPath(combined);
             }
 
-            // Add the long path prefix
-            if (!combined.StartsWith(@"\\?\"))
+            // Add the long path prefix (Windows only)
+            if (OperatingSystem.IsWindows() && !combined.StartsWith(@"\\?\"))
             {
                 combined = @"\\?\" + combined;
             }

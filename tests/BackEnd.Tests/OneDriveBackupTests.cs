@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using System.Linq;
+using CommonAPI;
+using EnumOneDrive;
+using LocalOprations;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class OneDriveBackupTests
+    {
+        private static Job OneDriveJob(StandInFixture env, params string[] users) => new Job
+        {
+            Id = "onedrive-job",
+            SessionId = "session-1",
+            DestinationPath = env.Destination,
+            SourceCredential = StandInFixture.Source,
+            isOneDriveSelected = true,
+            OneDriveUsersList = users.Select(u => new Items { Id = u, Name = u, isSelected = true }).ToList()
+        };
+
+        private static string BackupFolder(StandInFixture env) => Assert.Single(Directory.GetDirectories(env.Destination, "OneDrive_Backup*"));
+
+        [Fact]
+        public void BacksUpTheUsersDriveWithEqualBytes()
+        {
+            using var env = new StandInFixture();
+
+            Assert.Equal(0, env.RunBackend(OneDriveJob(env, "adele")));
+
+            StandInFixture.AssertSameTree(env.SourcePath("users/adele/drive"), BackupFolder(env));
+            Assert.Equal(StatusEnum.UserCompleted, env.MappedStatus("onedrive-job", "adele", TypeEnum.OneDrive));
+        }
+
+        [Fact]
+        public void TheTrialKeepsOneUserTwentyFilesAFolderAndNoFileOver20MB()
+        {
+            using var env = new StandInFixture();
+            for (int i = 1; i <= 21; i++)
+                env.AddFile($"users/adele/drive/Many/file{i:00}.txt", 10);
+            env.AddFile("users/adele/drive/Big/big.bin", 20 * 1024 * 1024 + 1);
+            env.AddFile("users/carol/drive/carol.txt", 10);
+
+            env.RunBackend(OneDriveJob(env, "adele", "carol"));
+
+            string backup = BackupFolder(env);
+            Assert.Equal(20, Directory.GetFiles(Path.Combine(backup, "Many")).Length);
+            Assert.Empty(Directory.GetFiles(Path.Combine(backup, "Big")));
+            Assert.Equal(StatusEnum.UserNotSubscribed, env.MappedStatus("onedrive-job", "carol", TypeEnum.OneDrive));
+            Assert.Empty(Directory.GetFiles(env.Destination, "carol.txt", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void AStoppedJobOrAWrongSecretBacksUpNothing()
+        {
+            using var env = new StandInFixture();
+            Job job = OneDriveJob(env, "adele");
+            new XmlExecutionStatusService().SetStatus(job.Id, StatusEnum.Stopped);
+            env.RunBackend(job);
+            Assert.Empty(Directory.GetFileSystemEntries(env.Destination));
+
+            new XmlExecutionStatusService().SetStatus(job.Id, StatusEnum.InProgress);
+            job.SourceCredential.ClientSecret = "wrong";
+            env.RunBackend(job);
+            Assert.Empty(Directory.GetFiles(env.Destination, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void ToExtendedLengthPathRefusesANameOutsideItsFolder()
+        {
+            string parent = Path.Combine(Path.GetTempPath(), "parent");
+
+            Assert.Equal(Path.Combine(parent, "child"), OneDriveEnurum.ToExtendedLengthPath(parent, "child"));
+            Assert.Throws<InvalidOperationException>(() => OneDriveEnurum.ToExtendedLengthPath(parent, "../parentx"));
+        }
+    }
+}
