@@ -121,7 +121,7 @@ namespace EnumSharePoint
                         return;
                     }
                         string remark = "";
-                        if (m_LicController.GetItemStatusOnAddItem(m_ModuleId, m_ModuleName, site.Id, ref remark) == ItemStatus.NotAdded)
+                        if (m_LicController.GetItemStatusOnAddItem(m_ModuleId, m_ModuleName, site.Id, out remark) == ItemStatus.NotAdded)
                             continue;
                    
 
@@ -346,7 +346,7 @@ namespace EnumSharePoint
                                 continue;
                             
                         }
-                        else if (m_ToolVersion != ToolVersion.Demo && !m_LicController.isStorageAvailable(m_ModuleId, m_ModuleName, siteid, item.Size,ref stopremark ))
+                        else if (m_ToolVersion != ToolVersion.Demo && !m_LicController.isStorageAvailable(m_ModuleId, m_ModuleName, siteid, item.Size,out stopremark ))
                             continue;
                         initialStatus.FileName = item.Name;
                         initialStatus.SourcePath = logicalPath;
@@ -368,7 +368,7 @@ namespace EnumSharePoint
                             done = true;
                             // Storage is charged only after a download completes, using the item's
                             // listed size.
-                            m_LicController.UpdateStorage(m_ModuleId, m_ModuleName, siteid, item.Size,ref stopremark);
+                            m_LicController.UpdateStorage(m_ModuleId, m_ModuleName, siteid, item.Size,out stopremark);
 
                         }
                         catch (Exception ex)
@@ -415,7 +415,7 @@ namespace EnumSharePoint
             // The "\\?\" prefix lets Windows accept paths beyond the usual length limit. The check
             // stops a path that already carries the prefix, such as one passed back in as a
             // parent, from getting it twice.
-            if (!full.StartsWith(@"\\?\"))
+            if (OperatingSystem.IsWindows() && !full.StartsWith(@"\\?\"))
                 full = @"\\?\" + full;
 
             return full;

@@ -1,0 +1,77 @@
+using System.IO;
+using System.Linq;
+using CommonAPI;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class SharePointBackupTests
+    {
+        private static Job SitesJob(StandInFixture env, Items site) => new Job
+        {
+            Id = "sites-job",
+            SessionId = "session-1",
+            DestinationPath = env.Destination,
+            SourceCredential = StandInFixture.Source,
+            isSitesSelected = true,
+            SitesList = { site }
+        };
+
+        private static string LibraryFolder(StandInFixture env) =>
+            Path.Combine(Assert.Single(Directory.GetDirectories(env.Destination, "sites_backup_*")), "hr", "Documents");
+
+        [Fact]
+        public void BacksUpTheSitesDocumentLibrary()
+        {
+            using var env = new StandInFixture();
+
+            Assert.Equal(0, env.RunBackend(SitesJob(env, new Items { Id = "hr", Name = "hr", isSelected = true })));
+
+            StandInFixture.AssertSameTree(env.SourcePath("sites/hr/drives/Documents"), LibraryFolder(env));
+            Assert.Equal(StatusEnum.Done, env.MappedStatus("sites-job", "hr", TypeEnum.specified));
+        }
+
+        [Fact]
+        public void ANamedDriveAndFolderIsAllThatIsBackedUp()
+        {
+            using var env = new StandInFixture();
+            var site = new Items
+            {
+                Id = "hr",
+                isSelected = true,
+                driveId = StandInFixture.Id("sites/hr/drives/Documents"),
+                folderId = StandInFixture.Id("sites/hr/drives/Documents/Policies")
+            };
+
+            env.RunBackend(SitesJob(env, site));
+
+            StandInFixture.AssertSameTree(env.SourcePath("sites/hr/drives/Documents/Policies"), LibraryFolder(env));
+        }
+
+        [Fact]
+        public void TheTrialTakesTwentyFilesAFolderAndNoFileOver20MB()
+        {
+            using var env = new StandInFixture();
+            for (int i = 1; i <= 21; i++)
+                env.AddFile($"sites/hr/drives/Documents/Many/file{i:00}.txt", 10);
+            env.AddFile("sites/hr/drives/Documents/Big/big.bin", 20 * 1024 * 1024 + 1);
+
+            env.RunBackend(SitesJob(env, new Items { Id = "hr", isSelected = true }));
+
+            Assert.Equal(20, Directory.GetFiles(Path.Combine(LibraryFolder(env), "Many")).Length);
+            Assert.Empty(Directory.GetFiles(Path.Combine(LibraryFolder(env), "Big")));
+        }
+
+        [Fact]
+        public void AWrongSecretDownloadsNothing()
+        {
+            using var env = new StandInFixture();
+            Job job = SitesJob(env, new Items { Id = "hr", isSelected = true });
+            job.SourceCredential.ClientSecret = "wrong";
+
+            env.RunBackend(job);
+
+            Assert.Empty(Directory.GetFiles(env.Destination, "*", SearchOption.AllDirectories));
+        }
+    }
+}
