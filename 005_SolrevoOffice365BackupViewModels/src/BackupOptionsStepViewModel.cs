@@ -11,13 +11,10 @@
 using CommonAPI;
 using LicenseApi;
 using LocalOprations;
-using LocalOprations.Office365Backup.Models;
 using Microsoft.Win32.TaskScheduler;
 using MOCommunicator;
-using Solrevo.Office365Backup.Helpers;
 using Solrevo.Office365Backup.Models;
 using Solrevo.Office365Backup.Services;
-using Solrevo.Office365Backup.Themes;
 using Solrevo.Office365Backup.Views;
 using System;
 using System.Collections.Generic;

@@ -189,7 +189,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
             BackupTypes = new ObservableCollection<BackupTypeOption>
             {
-                new BackupTypeOption("Complete Backup", "Back up all available data from the selected source.", "Recommended for first-time or full backup.", "\uE958"),
+                new BackupTypeOption("Complete Backup", "Back up all available data from the selected source.", "Recommended for first-time or full backup.", "\uE958", false),
                 new BackupTypeOption("Selective Backup", "Choose specific folders, files, sites, or items to back up.", "You will select the data in the next step.", "\uE8B7", true)
             };
             // The selection step reports the chosen source through this callback.
@@ -417,7 +417,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 CJobConfig.jobDetails.OneDriveUsersList = null;
                 CJobConfig.jobDetails.MailBoxUsersList = null;
                 CJobConfig.jobDetails.SitesList = null;
-                CJobConfig.jobDetails.isDriveSelected = false;
+                CJobConfig.jobDetails.isOneDriveSelected = false;
                 CJobConfig.jobDetails.isMailBoxSelected = false;
                 CJobConfig.jobDetails.isSitesSelected = false;
                 return;
