@@ -111,13 +111,16 @@ namespace MOCommunicator
                 {
                     ["subject"] = msg.Subject ?? "",
                     ["body"] = new JObject { ["contentType"] = isHtml ? "html" : "text", ["content"] = isHtml ? msg.BodyHtml : msg.Body ?? "" },
-                    ["toRecipients"] = Recipients(msg, MapiRecipientType.MAPI_TO),
-                    ["ccRecipients"] = Recipients(msg, MapiRecipientType.MAPI_CC),
-                    ["bccRecipients"] = Recipients(msg, MapiRecipientType.MAPI_BCC)
+                    ["toRecipients"] = Recipients(msg.To),
+                    ["ccRecipients"] = Recipients(msg.Cc),
+                    ["bccRecipients"] = Recipients(msg.Bcc)
                 };
                 if (!string.IsNullOrEmpty(msg.SenderEmailAddress)) json["from"] = Address(msg.SenderName, msg.SenderEmailAddress);
-                if (msg.ClientSubmitTime != DateTime.MinValue) json["sentDateTime"] = msg.ClientSubmitTime;
-                if (msg.DeliveryTime != DateTime.MinValue) json["receivedDateTime"] = msg.DeliveryTime;
+                if (msg.Date != DateTime.MinValue)
+                {
+                    json["sentDateTime"] = msg.Date;
+                    json["receivedDateTime"] = msg.Date;
+                }
                 return json.ToString(Formatting.None);
             }
             catch (Exception ex)
@@ -144,9 +147,9 @@ namespace MOCommunicator
                 : $"/v1.0/users/{userId}/mailFolders/{parentId}/childFolders";
         }
 
-        private static JArray Recipients(MapiMessage msg, MapiRecipientType type)
+        private static JArray Recipients(List<MimeKit.MailboxAddress> recipients)
         {
-            return new JArray(msg.Recipients.Where(r => r.RecipientType == type).Select(r => Address(r.DisplayName, r.EmailAddress)));
+            return new JArray(recipients.Select(r => Address(r.Name, r.Address)));
         }
 
         private static JObject Address(string name, string address)
