@@ -16,6 +16,7 @@ namespace CommonAPI
         private static readonly object s_lock = new object();
         private readonly string m_path;
         private readonly LogGenerator m_logger;
+        private readonly HashSet<string> m_ids;
 
         public ItemsDb(string domain, string srcUserId, string desUserId, TypeEnum type, string srcFolderId, LogGenerator logger)
         {
@@ -24,11 +25,19 @@ namespace CommonAPI
             string key = string.Join("|", domain, srcUserId, desUserId, type, srcFolderId);
             string name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
             m_path = Path.Combine(PathHelper.GetDataPath(), "ItemsDb", name + ".txt");
+            // Read once: every check and insert of this instance then works on the same set.
+            lock (s_lock)
+            {
+                m_ids = File.Exists(m_path) ? new HashSet<string>(File.ReadAllLines(m_path)) : new HashSet<string>();
+            }
         }
 
         public bool ItemExists(string id)
         {
-            return ReadIds().Contains(id);
+            lock (s_lock)
+            {
+                return m_ids.Contains(id);
+            }
         }
 
         public void InsertItems(string id)
@@ -39,6 +48,7 @@ namespace CommonAPI
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(m_path));
                     File.AppendAllText(m_path, id + Environment.NewLine);
+                    m_ids.Add(id);
                 }
             }
             catch (Exception ex)
@@ -49,14 +59,9 @@ namespace CommonAPI
 
         public int GetItemCount()
         {
-            return ReadIds().Count;
-        }
-
-        private HashSet<string> ReadIds()
-        {
             lock (s_lock)
             {
-                return File.Exists(m_path) ? new HashSet<string>(File.ReadAllLines(m_path)) : new HashSet<string>();
+                return m_ids.Count;
             }
         }
     }
