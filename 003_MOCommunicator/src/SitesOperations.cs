@@ -232,8 +232,8 @@ namespace MOCommunicator
                 resultList.Add("Drive: " + name);
 
                 // The match is case-sensitive and the loop does not break, so when several drive
-                // names contain "Documents" the last one wins. GetSharePointItemsAsync takes the
-                // first match instead.
+                // names contain "Documents" the last one wins. GetSharePointItemsAsync, given no drive,
+                // takes the first match instead.
                 if (name.Contains("Documents"))
                 {
                     driveId = drive["id"].ToString();
@@ -692,9 +692,10 @@ namespace MOCommunicator
 
 
         /// <summary>
-        /// Resolves the site's first drive whose name contains "Documents", then lists the children
-        /// of the drive root or of folderId. Any exception is printed to the console and the items
-        /// gathered so far are returned.
+        /// Lists the children of the drive root or of folderId in the drive driverId. With no
+        /// driverId it resolves the site's first drive whose name contains "Documents" and lists
+        /// that one. Any exception is printed to the console and the items gathered so far are
+        /// returned.
         /// </summary>
         public async Task<List<ItemDetails>> GetSharePointItemsAsync(string token, string siteId, string driverId, String folderId)
         {
@@ -702,26 +703,29 @@ namespace MOCommunicator
             var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl);
             try
             {
-                // 1️⃣ Get Drives to identify "Documents" library
-                var driveRequest = new RestRequest("/v1.0/sites/" + siteId + "/drives", Method.Get);
-                driveRequest.AddHeader("Authorization", "Bearer " + token);
-                var driveResponse = await client.ExecuteAsync(driveRequest);
-                var driveJson = JObject.Parse(driveResponse.Content);
-
-                string driveId = "";
-                // With no "value" array or no matching drive, the method returns an empty list
-                // without listing any items.
-                if (driveJson["value"] == null)
+                string driveId = driverId;
+                if (string.IsNullOrEmpty(driveId))
                 {
-                    return result;
-                }
+                    // 1️⃣ Get Drives to identify "Documents" library
+                    var driveRequest = new RestRequest("/v1.0/sites/" + siteId + "/drives", Method.Get);
+                    driveRequest.AddHeader("Authorization", "Bearer " + token);
+                    var driveResponse = await client.ExecuteAsync(driveRequest);
+                    var driveJson = JObject.Parse(driveResponse.Content);
 
-                foreach (var drive in driveJson["value"])
-                {
-                    if (drive["name"]?.ToString().Contains("Documents") == true)
+                    // With no "value" array or no matching drive, the method returns an empty list
+                    // without listing any items.
+                    if (driveJson["value"] == null)
                     {
-                        driveId = drive["id"]?.ToString();
-                        break;
+                        return result;
+                    }
+
+                    foreach (var drive in driveJson["value"])
+                    {
+                        if (drive["name"]?.ToString().Contains("Documents") == true)
+                        {
+                            driveId = drive["id"]?.ToString();
+                            break;
+                        }
                     }
                 }
 

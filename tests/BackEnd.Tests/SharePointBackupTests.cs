@@ -17,17 +17,21 @@ namespace BackEnd.Tests
             SitesList = { site }
         };
 
-        private static string LibraryFolder(StandInFixture env) =>
-            Path.Combine(Assert.Single(Directory.GetDirectories(env.Destination, "sites_backup_*")), "hr", "Documents");
+        // Each drive gets its own timestamped folder, so two libraries may sit under two of them.
+        private static string LibraryFolder(StandInFixture env, string library = "Documents") =>
+            Assert.Single(Directory.GetDirectories(env.Destination, "sites_backup_*")
+                .Select(d => Path.Combine(d, "hr", library)).Where(Directory.Exists));
 
         [Fact]
-        public void BacksUpTheSitesDocumentLibrary()
+        public void BacksUpEachOfTheSitesLibraries()
         {
             using var env = new StandInFixture();
+            env.AddFile("sites/hr/drives/Forms/Travel/claim.txt", 30);
 
             Assert.Equal(0, env.RunBackend(SitesJob(env, new Items { Id = "hr", Name = "hr", isSelected = true })));
 
             StandInFixture.AssertSameTree(env.SourcePath("sites/hr/drives/Documents"), LibraryFolder(env));
+            StandInFixture.AssertSameTree(env.SourcePath("sites/hr/drives/Forms"), LibraryFolder(env, "Forms"));
             Assert.Equal(StatusEnum.Done, env.MappedStatus("sites-job", "hr", TypeEnum.specified));
         }
 
