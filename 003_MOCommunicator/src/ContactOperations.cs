@@ -36,7 +36,7 @@ namespace MOCommunicator
         /// </summary>
         public List<FolderInfo> GetContactFolders(string userId, string parentId, ref string error)
         {
-            return GraphRequest.List(m_objTokken.GetToken(ref error), FolderPath(userId, parentId),
+            return GraphRequest.List(m_objTokken.GetToken(ref error), GraphRequest.FolderPath(userId, "contactFolders", parentId),
                 f => new FolderInfo { Id = f["id"]?.ToString(), DisplayName = f["displayName"]?.ToString() }, m_objLogger, ref error);
         }
 
@@ -45,7 +45,7 @@ namespace MOCommunicator
         /// </summary>
         public FolderId CreateContactFolder(string parentId, string name, string userId, ref string error)
         {
-            string id = GraphRequest.Post(m_objTokken.GetToken(ref error), FolderPath(userId, parentId),
+            string id = GraphRequest.Post(m_objTokken.GetToken(ref error), GraphRequest.FolderPath(userId, "contactFolders", parentId),
                 new JObject { ["displayName"] = name }.ToString(), m_objLogger, ref error);
             return id == null ? null : new FolderId(id);
         }
@@ -68,13 +68,6 @@ namespace MOCommunicator
         {
             return GraphRequest.Post(m_objTokken.GetToken(ref error), $"/v1.0/users/{userId}/contactFolders/{folder?.UniqueId}/contacts",
                 GraphRequest.ForCreate(contact), m_objLogger, ref error);
-        }
-
-        private static string FolderPath(string userId, string parentId)
-        {
-            return string.IsNullOrEmpty(parentId)
-                ? $"/v1.0/users/{userId}/contactFolders"
-                : $"/v1.0/users/{userId}/contactFolders/{parentId}/childFolders";
         }
     }
 }

@@ -103,6 +103,17 @@ namespace MOCommunicator
         }
 
         /// <summary>
+        /// The user's top-level folders of one kind, such as "mailFolders" (parentId null or
+        /// empty), or the child folders of parentId.
+        /// </summary>
+        internal static string FolderPath(string userId, string folders, string parentId)
+        {
+            return string.IsNullOrEmpty(parentId)
+                ? $"/v1.0/users/{userId}/{folders}"
+                : $"/v1.0/users/{userId}/{folders}/{parentId}/childFolders";
+        }
+
+        /// <summary>
         /// The item's JSON less its id, "@odata." annotations and read-only fields, ready to be
         /// posted as a new item; the item itself is left unchanged. Null gives null.
         /// </summary>

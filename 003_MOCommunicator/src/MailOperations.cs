@@ -54,7 +54,7 @@ namespace MOCommunicator
         /// </summary>
         public List<GraphMailFolder> GetMailFolders(ref string error, string userId, string parentId)
         {
-            return GraphRequest.List(m_objTokken.GetToken(ref error), FolderPath(userId, parentId),
+            return GraphRequest.List(m_objTokken.GetToken(ref error), GraphRequest.FolderPath(userId, "mailFolders", parentId),
                 f => new GraphMailFolder { id = f["id"]?.ToString(), displayName = f["displayName"]?.ToString() },
                 m_objLogger, ref error);
         }
@@ -64,7 +64,7 @@ namespace MOCommunicator
         /// </summary>
         public string CreateFolder(string name, string parentId, string userId, ref string error)
         {
-            return GraphRequest.Post(m_objTokken.GetToken(ref error), FolderPath(userId, parentId),
+            return GraphRequest.Post(m_objTokken.GetToken(ref error), GraphRequest.FolderPath(userId, "mailFolders", parentId),
                 new JObject { ["displayName"] = name }.ToString(), m_objLogger, ref error);
         }
 
@@ -138,13 +138,6 @@ namespace MOCommunicator
         {
             return GraphRequest.Post(m_objTokken.GetToken(ref error), $"/v1.0/users/{userId}/mailFolders/{folderId}/messages",
                 json, m_objLogger, ref error);
-        }
-
-        private static string FolderPath(string userId, string parentId)
-        {
-            return string.IsNullOrEmpty(parentId)
-                ? $"/v1.0/users/{userId}/mailFolders"
-                : $"/v1.0/users/{userId}/mailFolders/{parentId}/childFolders";
         }
 
         private static JArray Recipients(List<MimeKit.MailboxAddress> recipients)

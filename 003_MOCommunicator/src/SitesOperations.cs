@@ -232,8 +232,8 @@ namespace MOCommunicator
                 resultList.Add("Drive: " + name);
 
                 // The match is case-sensitive and the loop does not break, so when several drive
-                // names contain "Documents" the last one wins. GetSharePointItemsAsync, given no drive,
-                // takes the first match instead.
+                // names contain "Documents" the last one wins. GetSharePointItemsAsync, given no
+                // drive, takes the first match instead.
                 if (name.Contains("Documents"))
                 {
                     driveId = drive["id"].ToString();
