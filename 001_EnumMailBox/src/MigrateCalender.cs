@@ -322,6 +322,7 @@ namespace EnumMailBox
                             {
                                 fp.Status = "Failed";
                                 logger.WriteLog($"Error: Failed to create folder '{folder.DisplayName}' in destination. Error: {errorMsg}", 288, "MigrateFoldersRecursive");
+                                m_objUserProgressService.Write(fp, true);
                                 // The folder's events and subfolders are skipped because there is
                                 // no destination folder to put them in.
                                 continue; // Skip content migration and recursion for this folder
@@ -334,6 +335,7 @@ namespace EnumMailBox
                             fp.Status = "Created";
                             logger.WriteLog($"Success: Created folder '{folder.DisplayName}' in destination", 297, "MigrateFoldersRecursive");
                         }
+                        m_objUserProgressService.Write(fp, true);
 
                         // Migrate Content for this folder
                         MigrateCalendarEventsInFolder(srcService, desService, srcUserId, desUserId, folder.Id, currentDesFolderId, logger, currentSrcPath, currentDesPath);
@@ -501,9 +503,6 @@ namespace EnumMailBox
                 stats.Total = calendarEvents.Count;
 
                  fileProgress = LocalOprations.XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Migrating events", logger);
-                // History is keyed by job, session, item type and destination user.
-                LocalOprations.MigrationHistoryService hist =
-                    new LocalOprations.MigrationHistoryService(m_JobId, m_sessionId, CommonAPI.TypeEnum.CalenderItem, desUserId);
 
                 stats.Migrated = 0;
 
@@ -589,19 +588,6 @@ namespace EnumMailBox
                 // The final stats are written with true once the loop has finished.
                 fileProgress = LocalOprations.XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Migrating events", logger);
                 m_objUserProgressService.Write(fileProgress, true);
-                CommonAPI.StatusEnum statusItem = m_objExecutionHandler.GetCurrentJobStatus();
-                // Only Stopped maps to "Stopped by User"; a Paused job that reaches this point is
-                // recorded as "Completed".
-                if (statusItem == CommonAPI.StatusEnum.Stopped )
-                {
-                    fileProgress.Status = "Stopped by User";
-                    hist.Add(fileProgress);
-                }
-                else
-                {
-                    fileProgress.Status = "Completed";
-                    hist.Add(fileProgress);
-                }
             }
             catch (Exception ex)
             {
@@ -615,8 +601,9 @@ namespace EnumMailBox
                 {
                     LocalOprations.MigrationHistoryService hist2 =
                         new LocalOprations.MigrationHistoryService(m_JobId, m_sessionId, CommonAPI.TypeEnum.CalenderItem, desUserId);
-                    // As in the try block, only Stopped gives "Stopped by User"; every other
-                    // status, Paused included, is stored as "Completed".
+                    // History is keyed by job, session, item type and destination user. Only
+                    // Stopped gives "Stopped by User"; every other status, Paused included, is
+                    // stored as "Completed".
                     if (m_objExecutionHandler.GetCurrentJobStatus() == CommonAPI.StatusEnum.Stopped)
                     {
                         fileProgress.Status = "Stopped by User";

@@ -470,11 +470,12 @@ namespace EnumMailBox
                         else
                         {
                             // Folder does not exist, create it
-                            string newFolderId = desService.CreateFolder(normalizedFolderName, currentDesParentId, desUserId, ref folderError);
+                            string newFolderId = desService.CreateFolder(folder.displayName, currentDesParentId, desUserId, ref folderError);
                             if (!string.IsNullOrEmpty(folderError) || newFolderId == null)
                             {
                                 objPgsStatus.Status = "Failed";
                                 logger.WriteLog("Error: Failed to create Mails folder '" + folder.displayName + "'. Error: " + folderError, "MigrateMailFoldersRecursive");
+                                m_objUserProgressService.Write(objPgsStatus, true);
                                 // Because the recursion comes after this point, skipping a folder
                                 // whose creation failed also skips all of its subfolders.
                                 continue; // Skip this folder and its messages if creation fails
@@ -482,6 +483,7 @@ namespace EnumMailBox
                             newDesFolderId = newFolderId;
                             logger.WriteLog("Success: Created Mails folder '" + folder.displayName + "'", "MigrateMailFoldersRecursive");
                         }
+                        m_objUserProgressService.Write(objPgsStatus, true);
 
                         // Start a task to migrate messages of the current folder. 
                         // This will run asynchronously and migrate all messages to the newly created destination folder.
@@ -622,7 +624,7 @@ namespace EnumMailBox
                 // Rebuilt from stats after uploading ends, so the history record carries the
                 // folder's final Migrated, Failed and Skipped counts.
                 objPgsStatus = XmlFileProgressService.InitProgressStatus(SrcUserId, m_JobId, stats, srcPath, desPath, "status", logger);
-                if (currentStatus == StatusEnum.Stopped)
+                if (currentStatus == StatusEnum.Stopped || currentStatus == StatusEnum.Cancelled)
                 {
                     objPgsStatus.Status = "stopped";
                 }
@@ -711,7 +713,7 @@ namespace EnumMailBox
                         // never sees it. A later run retries it because it was never recorded.
                         if (!string.IsNullOrEmpty(downloadErrorMessage))
                         {
-                            stats.Failed++;
+                            lock (stats) stats.Failed++;
                             logger.WriteLog("Error:  in downloading mail Error: " + downloadErrorMessage, "DownloadMails");
                             continue;
                         }
@@ -809,7 +811,7 @@ namespace EnumMailBox
                         // This happens when DownloadSingleMail returned null without setting an
                         // error, for example when the MIME result reported no success.
                         if (content == null)
-                        {   stats.Failed++;
+                        {   lock (stats) stats.Failed++;
                             logger.WriteLog("Mail content was null", "UploadMails");
                             continue;
                         }
@@ -817,15 +819,14 @@ namespace EnumMailBox
                         // Convert Mime to Mapi
                         Aspose.Email.Mapi.MapiMessage mailMapiObj = objDesMail.ConvertMimeToMapi(content, ref error);
                         if (!string.IsNullOrEmpty(error))
-                        {   stats.Failed++;
+                        {   lock (stats) stats.Failed++;
                             logger.WriteLog("Error in converting mime to Mapi :" + error, "UploadMails");
                             continue;
                         }
                         // Upload Mails
-                        UploadMailMessages(mailMapiObj, objDesMail, DesUserId, desFolderId, logger, ref error);
-                        if (!string.IsNullOrEmpty(error))
+                        if (!UploadMailMessages(mailMapiObj, objDesMail, DesUserId, desFolderId, logger, ref error))
                         {
-                            stats.Failed++;
+                            lock (stats) stats.Failed++;
                             logger.WriteLog("Error:  in Uploading mail Error: " + error, "UploadMails");
                             continue;
                         }
@@ -894,8 +895,8 @@ namespace EnumMailBox
 
         /// <summary>
         /// Uploads in two steps: it converts the MAPI message to a JSON body, then creates the
-        /// message in the destination folder. Any failure is reported through the ref error string,
-        /// which is what UploadMails actually checks, along with a false return.
+        /// message in the destination folder. Any failure gives a false return, which is what
+        /// UploadMails checks, and the ref error string carries its text when there is one.
         /// </summary>
         private bool UploadMailMessages(Aspose.Email.Mapi.MapiMessage mailMapiObj, MOCommunicator.MailOperations objDesMail, string DesUserId, string DesFolderId, LogGenerator logger, ref string error)
         {

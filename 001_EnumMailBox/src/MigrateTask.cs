@@ -327,6 +327,7 @@ namespace EnumMailBox
                             {
                                 logger.WriteLog($"Error: Failed to create task folder '{srcFolder.DisplayName}'. Error: {error}", 299, "MigrateTaskFoldersRecursive");
                                 fileProgressStatus.Status = "Failed";
+                                this.m_objUserProgressService.Write(fileProgressStatus, true);
                                 // On a failed create, this folder's tasks and its whole subtree
                                 // are skipped, and the loop moves on to the next sibling.
                                 continue;
@@ -341,6 +342,7 @@ namespace EnumMailBox
 
                             logger.WriteLog($"Success: Created task folder '{srcFolder.DisplayName}'", 308, "MigrateTaskFoldersRecursive");
                         }
+                        this.m_objUserProgressService.Write(fileProgressStatus, true);
 
                         // 3️⃣ Migrate tasks inside this folder
                         MigrateTasksInFolder(

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using CommonAPI;
 using LocalOprations;
 using MimeKit;
@@ -57,12 +58,12 @@ namespace BackEnd.Tests
             Assert.Equal(0, env.RunBackend(job));
 
             foreach (string folder in new[] { "Inbox", "Inbox/Receipts", "Archive" })
-                Assert.Equal(Messages(env.SourcePath("users/adele/mail/" + folder)), Messages(Bob(env, "mail/" + folder.ToLower())));
+                Assert.Equal(Messages(env.SourcePath("users/adele/mail/" + folder)), Messages(Bob(env, "mail/" + folder)));
             Assert.Equal(StatusEnum.Completed, env.MappedStatus(job.Id, "adele", TypeEnum.User));
         }
 
         [Fact]
-        public void MigratesTheCalendarsEvents()
+        public void MigratesTheCalendarsEventsAndAddsOneHistoryEntryForIt()
         {
             using var env = new StandInFixture();
             Job job = MailboxJob("adele");
@@ -71,6 +72,8 @@ namespace BackEnd.Tests
             env.RunBackend(job);
 
             Assert.Equal(Items(env.SourcePath("users/adele/calendars/Calendar"), "subject"), Items(Bob(env, "calendars/Calendar"), "subject"));
+            string history = File.ReadAllText(Path.Combine(env.Root, "data", "History", job.Id + ".xml"));
+            Assert.Single(Regex.Matches(history, "<Type>CalenderItem</Type>"));
         }
 
         [Fact]
@@ -125,8 +128,8 @@ namespace BackEnd.Tests
 
             env.RunBackend(job);
 
-            Assert.Equal(25, Directory.GetFiles(Bob(env, "mail/bulk"), "*.eml").Length);
-            Assert.False(Directory.Exists(Bob(env, "mail/carol")));
+            Assert.Equal(25, Directory.GetFiles(Bob(env, "mail/Bulk"), "*.eml").Length);
+            Assert.False(Directory.Exists(Bob(env, "mail/Carol")));
             Assert.Null(env.MappedStatus(job.Id, "carol", TypeEnum.User));
         }
 
