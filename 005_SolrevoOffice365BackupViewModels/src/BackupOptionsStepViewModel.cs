@@ -155,11 +155,11 @@ namespace Solrevo.Office365Backup.ViewModels
 
         /// <summary>
         /// Text form of StartTime for the view. With the default StartTime of 1:00, the getter
-        /// returns "01:00 AM".
+        /// returns "01:00 AM" in the same invariant form that the setter parses.
         /// </summary>
         public string SelectedStartTimeText
         {
-            get => DateTime.Today.Add(startTime).ToString("hh:mm tt");
+            get => DateTime.Today.Add(startTime).ToString("hh:mm tt", CultureInfo.InvariantCulture);
             set
             {
                 // Only the exact "hh:mm tt" form is accepted. For example, "02:30 PM" sets
@@ -366,32 +366,44 @@ namespace Solrevo.Office365Backup.ViewModels
         /// Save and create job
         /// </summary>
 
-        public void triger()
+        public bool triger()
         {
-            SaveBackupJob();
+            return SaveBackupJob();
         }
         /// <summary>
         /// The schedule is always built and converted, even in immediate mode, where CreateJob
-        /// returns before it uses the trigger.
+        /// returns before it uses the trigger. Returns false, after telling the user, when the
+        /// trigger cannot be built or the job cannot be saved.
         /// </summary>
-        public void SaveBackupJob()
+        public bool SaveBackupJob()
         {
             var scheduleData = BuildScheduleData();
 
-            // Creates Microsoft Trigger class
-            Trigger jobtrigger = _schedulerService.CreateTrigger(scheduleData);
+            // Creates Microsoft Trigger class. A monthly day the library refuses, such as "0",
+            // throws here.
+            Trigger jobtrigger;
+            try
+            {
+                jobtrigger = _schedulerService.CreateTrigger(scheduleData);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message);
+                return false;
+            }
 
             // A null maxTime means no ExecutionTimeLimit is set on the scheduled task.
-            CreateJob(jobtrigger, null);
+            return CreateJob(jobtrigger, null);
         }
 
         /// <summary>
         /// Steps run in a fixed order: save the job, save its credentials keyed by the job Id,
         /// write the selected items under the same Id, and only then register a task. The task
         /// passes the job Id to the backend executable, so the stored data must exist before the
-        /// task runs.
+        /// task runs. Returns false when saving fails; a task that cannot be registered or run is
+        /// reported but leaves the saved job in place, so it returns true.
         /// </summary>
-        private void CreateJob(
+        private bool CreateJob(
             Trigger jobTrigger,
             TimeSpan? maxTime)
         {
@@ -490,7 +502,6 @@ namespace Solrevo.Office365Backup.ViewModels
                 // created for scheduled mode is not registered on this path.
                 if (IsImmediateMode)
                 {
-                    var result = System.Windows.MessageBox.Show("Backup will run immediately.");
                     try
                     {
 
@@ -525,25 +536,30 @@ namespace Solrevo.Office365Backup.ViewModels
                             // process.
                             task.Run();
                         }
+                        var result = System.Windows.MessageBox.Show("Backup will run immediately.");
 
                     }
                     catch (Exception ex)
                     {
+                        System.Windows.MessageBox.Show(ex.Message);
                     }
                     // Returning here skips CreateJobTaskInTaskSchedular.
-                    return;
+                    return true;
                 }
 
                 CreateJobTaskInTaskSchedular(jobTrigger, maxTime);
+                return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message);
+                return false;
             }
         }
 
 
         /// <summary>
-        /// Registers a repeating task that runs the backend executable with the job Id as its
+        /// Registers a task that runs the backend executable with the job Id as its
         /// argument. The task is named by the job Id, so a second save for the same job targets the
         /// same task name.
         /// </summary>
@@ -558,7 +574,8 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
                     TaskDefinition td = ts.NewTask();
                     td.RegistrationInfo.Description = "Solrevo Backup Job";
-                    td.Triggers.Add(new DailyTrigger { StartBoundary = DateTime.Today + TimeSpan.FromHours(9) });
+                    if (jobTrigger == null)
+                        td.Triggers.Add(new DailyTrigger { StartBoundary = DateTime.Today + TimeSpan.FromHours(9) });
                     // Determine the path to the backend executable
                     string executablePath = CommonAPI.PathHelper.GetBackendExePath();
 
@@ -582,8 +599,8 @@ namespace Solrevo.Office365Backup.ViewModels
                         td.Settings.ExecutionTimeLimit = maxTime.Value;
                     }
 
-                    // When a trigger is given, it is added beside the triggers already on the
-                    // definition.
+                    // When a trigger is given, it is the task's only trigger; the daily 9 AM trigger
+                    // above stands in only when none is given.
                     if (jobTrigger != null)
                         td.Triggers.Add(jobTrigger);
 
@@ -592,6 +609,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
             catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message);
             }
         }
 
