@@ -90,8 +90,8 @@ namespace Solrevo.Office365Backup.ViewModels
         private string selectedBackupSource = "Microsoft 365";
         private string selectedBackupType = "Selective";
         /// <summary>
-        /// Wizard steps are numbered 1 to 5. CreateJob sets 0 after a job is created, which leaves
-        /// no step marked current or completed.
+        /// Wizard steps are numbered 1 to 5. CreateJob sets 1 again after a job is created, so the
+        /// next job starts at the first step.
         /// </summary>
         private int currentStepNumber = 1;
 
@@ -158,8 +158,8 @@ namespace Solrevo.Office365Backup.ViewModels
             try
             {
                 // Saved credentials fill the account list, each labeled by its domain with zero
-                // counts and the current time. Every pass overwrites the shared SourceCredential,
-                // so after the loop it holds the last credential read while the first account is
+                // counts and the current time. Only the first pass sets the shared
+                // SourceCredential, so it holds the credential of the first account, which is
                 // marked selected. A failure while reading is caught and ignored, leaving whatever
                 // accounts were added before it.
                 var repo = new CredentialXmlRepository(EnumDomainRole.General);
@@ -170,12 +170,13 @@ namespace Solrevo.Office365Backup.ViewModels
                     {
                         if (CJobConfig.jobDetails == null)
                             CJobConfig.jobDetails = new Job();
-                        CJobConfig.jobDetails.SourceCredential = new Credential
-                        {
-                            TenantId = cred.TenantId,
-                            ClientId = cred.ClientId,
-                            ClientSecret = cred.ClientSecret
-                        };
+                        if (Accounts.Count == 0)
+                            CJobConfig.jobDetails.SourceCredential = new Credential
+                            {
+                                TenantId = cred.TenantId,
+                                ClientId = cred.ClientId,
+                                ClientSecret = cred.ClientSecret
+                            };
                         Accounts.Add(new TenantAccountOption(
                             cred.Domain, "0", "0", "0", "0",
                             System.DateTime.Now.ToString("dd MMM yyyy hh:mm tt"), false));
@@ -405,9 +406,14 @@ namespace Solrevo.Office365Backup.ViewModels
         {
             if (CurrentStepNumber == 5)
             {
-                // Runs before CreateJob, whose RefreshDraft call then reads BackupOptions.
-                BackupOptions.triger();
+                // Runs before CreateJob, whose RefreshDraft call then reads BackupOptions. A job
+                // that fails validation is not saved, and one that could not be saved is not added.
+                if (ValidationMessage == null && !BackupOptions.triger())
+                    return;
                 CreateJob();
+                // CreateJob sets isJobCreated only when it handed the job to the host.
+                if (!isJobCreated)
+                    return;
                 isJobCreated=false;
                 IsJobCreatedPopupVisible = true;
                 // After creation, the shared job's destination, its user and site lists and its
@@ -486,8 +492,9 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
         /// <summary>
-        /// Returns silently if any credential field is blank. A token result other than null shows
-        /// a success message. Exceptions, including those from the token request, are shown in full
+        /// Returns silently if any credential field is blank. A token result other than null marks
+        /// the connection verified and shows a success message; otherwise the token error is
+        /// shown. Exceptions, including those from the token request, are shown in full
         /// in a message box. Nothing is saved here.
         /// </summary>
         private void verification()
@@ -511,8 +518,11 @@ namespace Solrevo.Office365Backup.ViewModels
                 var authResult = tokkenhandler.GetToken(ref outMessage);
                 if (authResult != null)
                 {
+                    IsConnectionVerified = true;
                     MessageBox.Show("You are Verified User");
                 }
+                else
+                    MessageBox.Show(outMessage);
 
             }
             catch(Exception ex)
@@ -524,7 +534,8 @@ namespace Solrevo.Office365Backup.ViewModels
         /// Requests a token and treats an empty outMessage, not a non-null token, as success. The
         /// credential goes into the shared job, and into the XML repository only when a domain is
         /// also resolved. The new list entry is labeled with TenantId and becomes the only selected
-        /// account. The popup fields are then cleared and the popup closed.
+        /// account. The popup fields are then cleared and the popup closed. A token error is shown
+        /// and leaves the popup open.
         /// </summary>
         private void SaveAccount()
         {
@@ -584,6 +595,8 @@ namespace Solrevo.Office365Backup.ViewModels
                     IsConnectionVerified = false;
                     IsAccountPopupVisible = false;
                 }
+                else
+                    MessageBox.Show(outMessage);
 
             }
             catch(Exception ex)
@@ -595,7 +608,7 @@ namespace Solrevo.Office365Backup.ViewModels
         /// <summary>
         /// Rebuilds the draft, then stops if a job was already added or ValidationMessage is
         /// non-null, raising a change so the view shows the reason. On success the host receives
-        /// Draft.Clone() rather than the reused Draft. The wizard is then reset: step 0, panels and
+        /// Draft.Clone() rather than the reused Draft. The wizard is then reset: step 1, panels and
         /// popups hidden, name emptied.
         /// </summary>
         private void CreateJob()
@@ -612,7 +625,7 @@ namespace Solrevo.Office365Backup.ViewModels
             addCreatedJob(Draft.Clone());
             isJobCreated = true;
             IsJobCreatedPopupVisible = true;
-            CurrentStepNumber = 0;
+            CurrentStepNumber = 1;
             IsSharePointDataSelectionVisible = false;
             IsMicrosoft365DataSelectionVisible = false;
             IsBackupTypePopupVisible = false;
@@ -722,12 +735,13 @@ namespace Solrevo.Office365Backup.ViewModels
 
             Draft.BackupDestinationPath = Destination.BackupPath;
             Draft.SelectedPaths.Clear();
-            // The summary fields depend on the source. SharePoint records a fixed summary and "
-            // items". Any other source records the selected user count and the folder count; for
-            // example, 3 selected users gives "3 users".
+            // The summary fields depend on the source. SharePoint records a fixed summary, the
+            // selected site count and " items". Any other source records the selected user count
+            // and the folder count; for example, 3 selected users gives "3 users".
             if (SelectedBackupSource == "SharePoint")
             {
                 Draft.SelectedDataSummary = "SharePoint";
+                Draft.SelectedUsersOrSites = $"{SharePointDataSelection.Sites.Count(site => site.IsSelected)} sites";
                 Draft.SelectedFolderCount = " items";
 
                 foreach (var path in SharePointDataSelection.SelectedPaths)
