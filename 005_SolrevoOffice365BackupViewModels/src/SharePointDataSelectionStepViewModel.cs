@@ -125,7 +125,8 @@ namespace Solrevo.Office365Backup.ViewModels
         /// <summary>
         /// Each call flips IsSelected rather than setting it. Selecting adds a site-level entry (Id
         /// and Name only) unless one with that Id exists, adds a root node, and starts a drive
-        /// fetch that is not awaited. Deselecting removes one matching entry and the root node.
+        /// fetch that is not awaited. Deselecting removes every entry of the site, its drive and
+        /// folder entries included, and the root node.
         /// </summary>
         private void SelectSite(SharePointSiteOption site)
         {
@@ -166,12 +167,9 @@ namespace Solrevo.Office365Backup.ViewModels
             }
             else
             {
-                // FirstOrDefault removes a single entry. Entries added by OnNodeChecked also store
-                // the site Id in Id, so they can match here as well.
-                var item = m_objJob.SitesList.FirstOrDefault(x => x.Id == site.Id);
-
-                if (item != null)
-                    m_objJob.SitesList.Remove(item);
+                // Entries added by OnNodeChecked also store the site Id in Id, so they go with the
+                // site-level entry.
+                m_objJob.SitesList.RemoveAll(x => x.Id == site.Id);
 
                 RemoveSiteNode(site);
             }
@@ -311,13 +309,14 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
         /// <summary>
-        /// Entries are keyed by DriveId plus folderId compared with node.Id. A folder stores its Id
-        /// as folderId and a file stores it as fileId, with the other left null. An unchecked node
-        /// whose key matches no entry changes nothing, and the summary is rebuilt either way.
+        /// Entries are keyed by DriveId plus folderId and fileId. A folder stores its Id as
+        /// folderId and a file stores it as fileId, with the other left null. Nodes without a
+        /// SiteId, the site root and the "Loading..." placeholders, are not recorded. An unchecked
+        /// node whose key matches no entry changes nothing, and the summary is rebuilt either way.
         /// </summary>
         private void OnNodeChecked(SelectableFolderNode node)
         {
-            if (node == null)
+            if (node?.SiteId == null)
                 return;
 
             if (m_objJob.SitesList == null)
@@ -327,7 +326,8 @@ namespace Solrevo.Office365Backup.ViewModels
             {
                 if (!m_objJob.SitesList.Any(x =>
                     x.driveId == node.DriveId &&
-                    x.folderId == node.Id))
+                    x.folderId == (node.IsFolder ? node.Id : null) &&
+                    x.fileId == (!node.IsFolder ? node.Id : null)))
                 {
                     m_objJob.SitesList.Add(new Items
                     {
@@ -344,7 +344,8 @@ namespace Solrevo.Office365Backup.ViewModels
             {
                 var item = m_objJob.SitesList.FirstOrDefault(x =>
                     x.driveId == node.DriveId &&
-                    x.folderId == node.Id);
+                    x.folderId == (node.IsFolder ? node.Id : null) &&
+                    x.fileId == (!node.IsFolder ? node.Id : null));
 
                 if (item != null)
                     m_objJob.SitesList.Remove(item);
@@ -354,8 +355,8 @@ namespace Solrevo.Office365Backup.ViewModels
 
         /// <summary>
         /// Sets IsChecked on every descendant, depth first, placeholders included. Each set raises
-        /// the AttachNode handler on nodes that have one, so every descendant updates SitesList in
-        /// turn.
+        /// the AttachNode handler on nodes that have one, so every descendant with a SiteId updates
+        /// SitesList in turn.
         /// </summary>
         private void SetChildren(SelectableFolderNode node, bool value)
         {
@@ -547,8 +548,8 @@ namespace Solrevo.Office365Backup.ViewModels
         }
         /// <summary>
         /// The token and the site list are fetched synchronously on the calling thread; only the
-        /// mapping to options runs on the thread pool. Any exception is swallowed, which leaves
-        /// Sites empty so that Initialize can try again.
+        /// mapping to options runs on the thread pool. Any exception is shown in a message box and
+        /// leaves Sites empty so that Initialize can try again.
         /// </summary>
         private async Task LoadSites()
         {
@@ -598,21 +599,23 @@ namespace Solrevo.Office365Backup.ViewModels
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
                 return;
             }
         }
         /// <summary>
         /// Example: "Project Hub" gives "PH", "Finance Site Team" gives "FS", "Finance" gives "F",
-        /// and null or blank input gives "SP". Only the first two space-separated parts are used.
+        /// and null or blank input gives "SP". Only the first two space-separated parts are used;
+        /// extra spaces give no empty parts.
         /// </summary>
         private string GetInitials(string name)
         {
             if (string.IsNullOrWhiteSpace(name))
                 return "SP";
 
-            var parts = name.Split(' ');
+            var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             return parts.Length == 1 ? parts[0].Substring(0, 1).ToUpper() : $"{parts[0][0]}{parts[1][0]}".ToUpper();
         }
         /// <summary>
