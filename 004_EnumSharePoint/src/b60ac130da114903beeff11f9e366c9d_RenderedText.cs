@@ -166,20 +166,22 @@ namespace EnumSharePoint
                             fileId = site.fileId
                         };
                         await MigrateSite(siteMapping, objlogger, initialStatus);
-                        // Reached whenever MigrateSite returns, including its early returns on a
-                        // token error or no drives, because those log rather than throw.
-                        objMappingService.UpdateStatus(m_jobId, siteMapping.Id, TypeEnum.specified, StatusEnum.Completed, null);
+                        // Reached whenever MigrateSite returns. A site it or ProcessFolder marked
+                        // failed or stopped no longer reads "Running" and keeps that status.
+                        if (initialStatus.Status == "Running")
+                            objMappingService.UpdateStatus(m_jobId, siteMapping.Id, TypeEnum.specified, StatusEnum.Completed, null);
                         fileProgressStatusService.Write(initialStatus);
                     }
                     finally
                     {
-                        // The finally always writes Done after Completed, so Done is the last
-                        // status recorded for the site, even after MigrateSite recorded failed.
+                        // The finally writes Done after Completed, so Done is the last status
+                        // recorded for the site, unless it was marked failed or stopped.
                         string remark = "Finally done Backup";
                         fileProgressStatusService.Write(initialStatus, true);
                         // 🔥 This will run even if exception occurs
 
-                        objMappingService.UpdateStatus(obj.Id, site.Id, TypeEnum.specified, StatusEnum.Done, remark);
+                        if (initialStatus.Status == "Running")
+                            objMappingService.UpdateStatus(obj.Id, site.Id, TypeEnum.specified, StatusEnum.Done, remark);
                         m_SemaphoreForUsersControl.Release();
 
 
@@ -199,8 +201,11 @@ namespace EnumSharePoint
             if (tasks.Count > 0)
                 await Task.WhenAll(tasks);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Logged and passed on, so the caller sees the job fail.
+                objlogger.WriteLog($"Fatal error: {ex.Message}", 203, "startBackup");
+                throw;
             }
 
 
@@ -223,6 +228,8 @@ namespace EnumSharePoint
                 if (!string.IsNullOrEmpty(tokenError))
                 {
                     logger.WriteLog($"[Error]: Failed to get token {tokenError}", 228, "MigrateSite");
+                    initialStatus.Status = "failed";
+                    objMappingService.UpdateStatus(m_jobId, site.Id, TypeEnum.specified, StatusEnum.failed, tokenError);
                     return;
                 }
 
@@ -234,6 +241,8 @@ namespace EnumSharePoint
                 if (docs == null || docs.Count == 0)
                 {
                     logger.WriteLog("No drives found", 238, "MigrateSite");
+                    initialStatus.Status = "failed";
+                    objMappingService.UpdateStatus(m_jobId, site.Id, TypeEnum.specified, StatusEnum.failed, "No drives found");
                     return;
                 }
 
@@ -243,6 +252,9 @@ namespace EnumSharePoint
                 // "host/sites/hr/" trims to "host/sites/hr" and yields "hr".
                 string siteName = site.Id.TrimEnd('/').Split('/').Last();
 
+                // Built once per site, so all its drives share one timestamp folder, giving for
+                // example Dest/sites_backup_2024-01-05_10-30-00/hr/Documents.
+                string fileProgressStatusFolerName = "sites_backup_"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
                 foreach (var doc in docs)
                 {
                     if (string.IsNullOrEmpty(doc.Item1))
@@ -251,12 +263,10 @@ namespace EnumSharePoint
                         continue;
                     }
 
-                   
+                    // A mapping that names both a drive and a folder backs up that drive alone.
+                    if (site.driveId != null && site.folderId != null && doc.Item1 != site.driveId)
+                        continue;
 
-                    // Built inside the loop, so each drive gets its own timestamp, giving for
-                    // example Dest/sites_backup_2024-01-05_10-30-00/hr/Documents. Two drives
-                    // reached within the same second share the timestamp folder.
-                    string fileProgressStatusFolerName = "sites_backup_"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
                     string fileProgressStatusPath = GetSafePath(Path.Combine(destinationSiteParent, fileProgressStatusFolerName, siteName), doc.Item2);
 
                     if (!Directory.Exists(fileProgressStatusPath))
@@ -264,8 +274,7 @@ namespace EnumSharePoint
 
                     logger.WriteLog($"Processing Drive: {doc.Item2}", 263, "MigrateSite");
                     // When the mapping names both a drive and a folder, that folder is backed up
-                    // for every listed drive into that drive's local folder. Otherwise each drive
-                    // is walked from "root".
+                    // into the drive's local folder. Otherwise each drive is walked from "root".
                     if (site.driveId != null && site.folderId != null)
                     {
                         await ProcessFolder(token, site.Id, site.driveId, site.folderId, fileProgressStatusPath, logger, initialStatus);
@@ -281,9 +290,10 @@ namespace EnumSharePoint
             }
             catch (Exception ex)
             {
-                // Any exception in the site marks it failed here and is not rethrown, so
-                // startBackup still goes on to mark the site Completed and then Done.
+                // Any exception in the site marks it failed here and is not rethrown; startBackup
+                // then leaves that status in place.
                 remark = ex.ToString();
+                initialStatus.Status = "failed";
                 objMappingService.UpdateStatus(m_jobId, site.Id, TypeEnum.specified, StatusEnum.failed, remark);
                 logger.WriteLog($"Fatal error: {ex.Message}", 286, "MigrateSite");
             }
@@ -299,6 +309,7 @@ namespace EnumSharePoint
                 // boundary and not in the middle of a file.
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopping)
                 {
+                    initialStatus.Status = "Stopped";
                     objMappingService.UpdateStatus(m_jobId, siteid, TypeEnum.specified, StatusEnum.Stopped, "stopped by user");
                     return; // ✅ Stop execution
                 }
@@ -388,6 +399,7 @@ namespace EnumSharePoint
                 // A failure while listing or walking this folder marks the whole site failed. The
                 // calling ProcessFolder still continues with the remaining sibling items.
                 remark = ex.ToString();
+                initialStatus.Status = "failed";
                 objMappingService.UpdateStatus(m_jobId, siteid, TypeEnum.specified, StatusEnum.failed, remark);
                 logger.WriteLog($"Error in folder processing at {logicalPath}: {ex.Message}", 410, "ProcessFolder");
             }

@@ -17,10 +17,8 @@ namespace BackEnd.Tests
             SitesList = { site }
         };
 
-        // Each drive gets its own timestamped folder, so two libraries may sit under two of them.
         private static string LibraryFolder(StandInFixture env, string library = "Documents") =>
-            Assert.Single(Directory.GetDirectories(env.Destination, "sites_backup_*")
-                .Select(d => Path.Combine(d, "hr", library)).Where(Directory.Exists));
+            Path.Combine(Assert.Single(Directory.GetDirectories(env.Destination, "sites_backup_*")), "hr", library);
 
         [Fact]
         public void BacksUpEachOfTheSitesLibraries()
@@ -39,6 +37,7 @@ namespace BackEnd.Tests
         public void ANamedDriveAndFolderIsAllThatIsBackedUp()
         {
             using var env = new StandInFixture();
+            env.AddFile("sites/hr/drives/Forms/Travel/claim.txt", 30);
             var site = new Items
             {
                 Id = "hr",
@@ -50,6 +49,7 @@ namespace BackEnd.Tests
             env.RunBackend(SitesJob(env, site));
 
             StandInFixture.AssertSameTree(env.SourcePath("sites/hr/drives/Documents/Policies"), LibraryFolder(env));
+            Assert.False(Directory.Exists(LibraryFolder(env, "Forms")));
         }
 
         [Fact]
@@ -67,7 +67,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void AWrongSecretDownloadsNothing()
+        public void AWrongSecretDownloadsNothingAndFailsTheSite()
         {
             using var env = new StandInFixture();
             Job job = SitesJob(env, new Items { Id = "hr", isSelected = true });
@@ -76,6 +76,17 @@ namespace BackEnd.Tests
             env.RunBackend(job);
 
             Assert.Empty(Directory.GetFiles(env.Destination, "*", SearchOption.AllDirectories));
+            Assert.Equal(StatusEnum.failed, env.MappedStatus("sites-job", "hr", TypeEnum.specified));
+        }
+
+        [Fact]
+        public void AJobWithoutASourceCredentialFails()
+        {
+            using var env = new StandInFixture();
+            Job job = SitesJob(env, new Items { Id = "hr", isSelected = true });
+            job.SourceCredential = null;
+
+            Assert.ThrowsAny<System.Exception>(() => env.RunBackend(job));
         }
     }
 }
