@@ -5,6 +5,8 @@
  * sites/<site>/(drives/<library>/, pages/, visibility.txt), versions/<item path>/<versionId>.
  * Ids are the base64url (no padding) of the path under the tenant folder; a site's or user's id is its
  * folder name; "root" is a drive's root. POSTs write files (a posted message becomes an .eml via MimeKit).
+ * The sites search and drive folder children come in pages as Graph's do: $top entries (else the PageSize
+ * setting, e.g. --PageSize 2; 200 by default) and an "@odata.nextLink" while entries remain.
  * Start: dotnet run --project stubs/GraphServer -- <dataDir> --urls http://127.0.0.1:5080
  * Tests: var app = StandInServer.Create(dir, ["--urls", "http://127.0.0.1:0"]); await app.StartAsync();
  */
@@ -50,6 +52,7 @@ public static class StandInServer
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         var app = builder.Build();
         var tokens = new ConcurrentDictionary<string, string>(); // issued token -> tenant id
+        var pageSize = app.Configuration.GetValue("PageSize", 200);
 
         string? TenantDir(string t) => Child(data, t) is string d && File.Exists(Path.Combine(d, "tenant.json")) ? d : null;
         string T(HttpContext c) => Path.Combine(data, (string)c.Items["tenant"]!);
@@ -73,8 +76,22 @@ public static class StandInServer
             if (dir) j["folder"] = new { childCount = Directory.EnumerateFileSystemEntries(f).Count() }; else j["file"] = new { };
             return j;
         }
-        IResult Children(HttpContext c, string? f) =>
-            f != null && Directory.Exists(f) ? List(Directory.EnumerateFileSystemEntries(f).Order().Select(x => Item(c, x))) : NotFound("The item");
+        IResult Children(HttpContext c, string? f, bool paged)
+        {
+            if (f == null || !Directory.Exists(f)) return NotFound("The item");
+            var v = Directory.EnumerateFileSystemEntries(f).Order().Select(x => Item(c, x));
+            return paged ? Page(c, v) : List(v);
+        }
+        // One page of a paged listing: $top entries (else pageSize) from $skiptoken on, and the link to the next page while entries remain.
+        IResult Page(HttpContext c, IEnumerable<object> v)
+        {
+            var q = c.Request.Query;
+            int top = int.TryParse(q["$top"], out var t) && t > 0 ? t : pageSize, skip = int.TryParse(q["$skiptoken"], out var s) ? s : 0;
+            var page = v.Skip(skip).Take(top + 1).ToList();
+            if (page.Count <= top) return List(page);
+            var next = QueryString.Create(q.Where(p => p.Key != "$skiptoken").Append(new("$skiptoken", (skip + top).ToString())));
+            return Results.Json(new Dictionary<string, object> { ["value"] = page.Take(top), ["@odata.nextLink"] = $"{Base(c)}{c.Request.Path}{next}" });
+        }
 
         // Every /v1.0 route needs a token this server issued; the tenant comes from the token. Errors stay Graph-shaped.
         app.Use(async (c, next) =>
@@ -107,7 +124,7 @@ public static class StandInServer
             Content(TenantDir(tenant) is string d && In(d, Dec(id)) is string f && f != Path.Combine(d, "tenant.json") ? f : null));
 
         // Sites, drives, pages, items
-        app.MapGet("/v1.0/sites", (HttpContext c) => List(Dirs(Path.Combine(T(c), "sites")).Select(f => Path.GetFileName(f))
+        app.MapGet("/v1.0/sites", (HttpContext c) => Page(c, Dirs(Path.Combine(T(c), "sites")).Select(f => Path.GetFileName(f))
             .Select(s => new { id = s, name = s, displayName = s, webUrl = $"{Base(c)}/sites/{s}" })));
         app.MapGet("/v1.0/sites/{host}:/sites/{s}:/group", (HttpContext c, string s) =>
             Site(c, s) is not string f ? NotFound("The site")
@@ -122,7 +139,7 @@ public static class StandInServer
             : NotFound("The site"));
         foreach (var p in new[] { "/v1.0/drives/{d}/items/{i}/children", "/v1.0/sites/{s}/drives/{d}/root/children", "/v1.0/sites/{s}/drives/{d}/items/{i}/children",
                                   "/v1.0/users/{u}/drive/root/children", "/v1.0/users/{u}/drive/items/{i}/children" })
-            app.MapGet(p, (HttpContext c, string? u, string? d, string? i) => Children(c, Node(c, u, d, i)));
+            app.MapGet(p, (HttpContext c, string? u, string? d, string? i) => Children(c, Node(c, u, d, i), u == null));
         foreach (var p in new[] { "/v1.0/drives/{d}/items/{i}/content", "/v1.0/users/{u}/drive/items/{i}/content" })
             app.MapGet(p, (HttpContext c, string? u, string? d, string i) => Content(Node(c, u, d, i)));
         app.MapGet("/v1.0/drives/{d}/items/{i}", (HttpContext c, string d, string i) =>

@@ -10,7 +10,8 @@ namespace BackEnd.Tests
     /// <summary>
     /// One test's world: a temp data folder, a temp copy of the sample tenants served by the
     /// stand-in server on a free loopback port, a destination folder, and the settings pointing at
-    /// them.
+    /// them. pageSize is how many entries the server's paged listings (sites, drive folders) give
+    /// per page.
     /// </summary>
     public sealed class StandInFixture : IDisposable
     {
@@ -20,13 +21,13 @@ namespace BackEnd.Tests
         public readonly string Url;
         private readonly WebApplication m_server;
 
-        public StandInFixture()
+        public StandInFixture(int pageSize = 200)
         {
             Tenants = Path.Combine(Root, "tenants");
             Destination = Path.Combine(Root, "destination");
             CopyFolder(Path.Combine(RepoRoot, "stubs", "sample", "tenants"), Tenants);
             Directory.CreateDirectory(Destination);
-            m_server = GraphServer.StandInServer.Create(Tenants, new[] { "--urls", "http://127.0.0.1:0" });
+            m_server = GraphServer.StandInServer.Create(Tenants, new[] { "--urls", "http://127.0.0.1:0", "--PageSize", pageSize.ToString() });
             m_server.StartAsync().Wait();
             Url = m_server.Urls.First();
             Environment.SetEnvironmentVariable("BACKUP_DATA_DIR", Path.Combine(Root, "data"));
