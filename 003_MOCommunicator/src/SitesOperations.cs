@@ -27,9 +27,10 @@ namespace MOCommunicator
     public class SitesOperations
     {
         /// <summary>
-        /// Sends one search request for all sites, then one group request per site to read its
-        /// visibility. Error is set only when the listing request itself is unsuccessful; on that
-        /// path the returned list is empty.
+        /// Sends one search request for all sites (and one more per further page of the result),
+        /// then one group request per site to read its visibility. Error is set only when a
+        /// listing request itself is unsuccessful; when it is the first, the returned list is
+        /// empty, and when it is a further page, the list holds the sites of the pages before it.
         /// </summary>
         public List<SiteInfo> GetSites(string token, ref string Error)
         {
@@ -45,6 +46,7 @@ namespace MOCommunicator
                 if (response.IsSuccessful)
                 {
                     var json = JObject.Parse(response.Content);
+                    AddNextPages(client, token, json, ref Error);
 
                     foreach (var site in json["value"])
                     {
@@ -108,6 +110,35 @@ namespace MOCommunicator
             return sites;
         }
 
+        /// <summary>
+        /// Graph returns a long listing in pages: while a page carries "@odata.nextLink", that URL
+        /// is requested and its "value" entries are appended to json's own "value" array, so the
+        /// caller reads the whole listing. A further page that cannot be read ends the listing
+        /// there and describes the cause in error.
+        /// </summary>
+        private static void AddNextPages(RestClient client, string token, JObject json, ref string error)
+        {
+            string nextLink = json["@odata.nextLink"]?.ToString();
+            while (!string.IsNullOrEmpty(nextLink) && json["value"] is JArray values)
+            {
+                var request = new RestRequest(nextLink, Method.Get);
+                request.AddHeader("Authorization", "Bearer " + token);
+                var response = client.Execute(request);
+                if (!response.IsSuccessful)
+                {
+                    error = $"Status: {response.StatusCode}, Content: {response.Content}";
+                    return;
+                }
+
+                var page = JObject.Parse(response.Content);
+                foreach (var item in page["value"] ?? new JArray())
+                {
+                    values.Add(item);
+                }
+                nextLink = page["@odata.nextLink"]?.ToString();
+            }
+        }
+
 
         /// <summary>
         /// One drive item as returned by the listing methods; IsFolder comes from the presence of
@@ -164,6 +195,9 @@ namespace MOCommunicator
 
                 var response = await client.ExecuteAsync(request);
                 var json = JObject.Parse(response.Content);
+                string error = "";
+                AddNextPages(client, token, json, ref error);
+                if (!string.IsNullOrEmpty(error)) Console.WriteLine(error);
 
                 if (json["value"] != null)
                 {
@@ -191,8 +225,8 @@ namespace MOCommunicator
 
         /// <summary>
         /// Returns a text log rather than data: the site id, every drive name, then one line per
-        /// folder, file or download error in traversal order. Files are written under the local
-        /// base folder as a side effect.
+        /// folder, file, download error or listing error in traversal order. Files are written
+        /// under the local base folder as a side effect.
         /// </summary>
         public async Task<List<string>> GetFilesFromSiteAsync(string token, string siteid, string siteName)
         {
@@ -276,6 +310,9 @@ namespace MOCommunicator
             // An error body has no "value" array, so a folder that cannot be listed is left empty
             // locally and the walk continues with its parent's next item.
             if (json["value"] == null) return;
+            string error = "";
+            AddNextPages(client, token, json, ref error);
+            if (!string.IsNullOrEmpty(error)) resultList.Add("Listing Error: " + error);
             foreach (var item in json["value"])
             {
                 string name = item["name"]?.ToString();
@@ -300,8 +337,7 @@ namespace MOCommunicator
 
 
                     // Any failure for this file is logged as a "Download Error" line and the walk
-                    // carries on with the next item. GetFileDetailsAsync throws for a zero-size
-                    // file, so empty files are logged this way and never created locally.
+                    // carries on with the next item.
                     try
                     {
                         var fileDetails = await GetFileDetailsAsync(token, driveId, id);
@@ -380,7 +416,7 @@ namespace MOCommunicator
 
         /// <summary>
         /// Fetches one item's metadata and returns its size, download URL and name. It throws when
-        /// the request fails, when the body carries an "error" object, when size is zero or
+        /// the request fails, when the body carries an "error" object, when size is negative or
         /// missing, or when there is no download URL. A missing name becomes "unknown_file".
         /// </summary>
         public async Task<(long Size, string DownloadUrl, string FileName)> GetFileDetailsAsync(string token, string driveId, string fileId)
@@ -404,13 +440,13 @@ namespace MOCommunicator
                 throw new Exception("Graph API Error: " + json["error"]["message"]?.ToString());
             }
 
-            long size = json["size"] != null ? json["size"].ToObject<long>() : 0;
+            long size = json["size"] != null ? json["size"].ToObject<long>() : -1;
             // DownloadFileAsync requests this URL without any Authorization header, so it relies
             // on the URL itself granting access.
             string downloadUrl = json["@microsoft.graph.downloadUrl"]?.ToString();
             string name = json["name"]?.ToString();
 
-            if (size <= 0) throw new Exception("Invalid file size");
+            if (size < 0) throw new Exception("Invalid file size");
             if (string.IsNullOrEmpty(downloadUrl)) throw new Exception("Download URL missing");
             if (string.IsNullOrEmpty(name)) name = "unknown_file";
 
@@ -441,8 +477,8 @@ namespace MOCommunicator
         /// <summary>
         /// Same loop as the plain overload, plus progress recording in fi. UploadedBytes is set to
         /// the start offset before each chunk is fetched, so it reports bytes already written, not
-        /// bytes including the current chunk. Every exception ends in the empty catch, so the task
-        /// completes normally; a failed chunk shows up only in fi.Remark.
+        /// bytes including the current chunk. A failed chunk is also written to fi.Remark, and every
+        /// exception is rethrown to the caller after the finally block marks fi done.
         /// </summary>
         public async Task DownloadLargeFileInChunks(string token, string driveId, string fileId, string savePath, long fileSize,CommonAPI.FileProgressStatus fi)
         {
@@ -497,7 +533,7 @@ namespace MOCommunicator
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
             finally
             {
                 fileProgressStatusService.Write(fi, true);
@@ -743,6 +779,9 @@ namespace MOCommunicator
                 request.AddHeader("Authorization", "Bearer " + token);
                 var response = await client.ExecuteAsync(request);
                 var json = JObject.Parse(response.Content);
+                string error = "";
+                AddNextPages(client, token, json, ref error);
+                if (!string.IsNullOrEmpty(error)) Console.WriteLine("Error fetching SharePoint items: " + error);
 
                 if (json["value"] == null)
                 {

@@ -23,9 +23,9 @@ namespace BackEnd.Tests
         private static string[] Names(string folder) => Directory.GetFileSystemEntries(folder).Select(Path.GetFileName).OrderBy(n => n).ToArray();
 
         [Fact]
-        public void GetSitesGivesEachSiteItsVisibility()
+        public void GetSitesGivesEachSiteOfEverySearchPageItsVisibility()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             string error = "";
 
             var sites = s_sites.GetSites(Token(), ref error);
@@ -37,7 +37,7 @@ namespace BackEnd.Tests
         [Fact]
         public async Task ListsDrivesFoldersAndPages()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             string token = Token();
             string library = env.SourcePath("sites/hr/drives/Documents");
 
@@ -79,9 +79,23 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task GetFilesFromSiteAsyncWritesTheDocumentsDriveUnderItsDatedFolder()
+        public async Task ADownloadWithProgressThrowsWhenTheFileIsGoneAfterListing()
         {
             using var env = new StandInFixture();
+            string token = Token();
+            var details = await s_sites.GetFileDetailsAsync(token, s_driveId, s_readmeId);
+            File.Delete(env.SourcePath("sites/hr/drives/Documents/readme.txt"));
+            var progress = new FileProgressStatus { JobId = "library", UserId = "hr" };
+
+            var ex = await Assert.ThrowsAsync<Exception>(() => s_sites.DownloadLargeFileInChunks(token, s_driveId, s_readmeId, Path.Combine(env.Root, "readme.txt"), details.Size, progress));
+
+            Assert.StartsWith("Download failed", ex.Message);
+        }
+
+        [Fact]
+        public async Task GetFilesFromSiteAsyncWritesTheDocumentsDriveUnderItsDatedFolder()
+        {
+            using var env = new StandInFixture(pageSize: 1);
             Environment.CurrentDirectory = env.Root;
 
             var log = await s_sites.GetFilesFromSiteAsync(Token(), "hr", "hr");
