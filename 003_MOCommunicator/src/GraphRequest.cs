@@ -84,13 +84,21 @@ namespace MOCommunicator
         }
 
         /// <summary>
-        /// GETs a Graph list and maps each entry of its "value" array; empty on failure.
+        /// GETs a Graph list and maps each entry of its "value" array, following "@odata.nextLink"
+        /// through the further pages of a long list; empty on failure, and the pages before it when
+        /// a further page fails.
         /// </summary>
         internal static List<T> List<T>(string token, string path, Func<JToken, T> map, LogGenerator logger, ref string error,
             [CallerMemberName] string caller = "")
         {
             var json = Json(token, Method.Get, path, logger, ref error, null, caller);
-            return (json?["value"] as JArray)?.Select(map).ToList() ?? new List<T>();
+            var list = (json?["value"] as JArray)?.Select(map).ToList() ?? new List<T>();
+            for (string next = json?["@odata.nextLink"]?.ToString(); !string.IsNullOrEmpty(next); next = json?["@odata.nextLink"]?.ToString())
+            {
+                json = Json(token, Method.Get, next, logger, ref error, null, caller);
+                list.AddRange((json?["value"] as JArray)?.Select(map) ?? Enumerable.Empty<T>());
+            }
+            return list;
         }
 
         /// <summary>

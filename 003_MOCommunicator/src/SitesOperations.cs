@@ -249,6 +249,9 @@ namespace MOCommunicator
             driveRequest.AddHeader("Authorization", "Bearer " + token);
             var driveResponse = await client.ExecuteAsync(driveRequest);
             var driveJson = JObject.Parse(driveResponse.Content);
+            string driveError = "";
+            AddNextPages(client, token, driveJson, ref driveError);
+            if (!string.IsNullOrEmpty(driveError)) resultList.Add("Listing Error: " + driveError);
 
             // Stays empty unless some drive name contains "Documents"; that empty value is what
             // triggers the "Documents drive not found" return.
@@ -361,8 +364,9 @@ namespace MOCommunicator
 
 
         /// <summary>
-        /// Lists the site's pages and maps each to a PageDetail. Exceptions from the request or
-        /// from parsing the body are not caught and reach the caller.
+        /// Lists the site's pages, through every page of the listing, and maps each to a PageDetail.
+        /// Exceptions from the request or from parsing the body are not caught and reach the
+        /// caller; a further page that fails is printed to the console.
         /// </summary>
         public async Task<List<PageDetail>> GetPageDetail(string token, String siteid)
         {
@@ -388,6 +392,9 @@ namespace MOCommunicator
             {
                 Console.WriteLine("erorr is scomr ");
             }
+            string pageError = "";
+            AddNextPages(client, token, resJson, ref pageError);
+            if (!string.IsNullOrEmpty(pageError)) Console.WriteLine(pageError);
             // A body without a "value" array, such as an error response, yields an empty list.
             JToken? page = resJson["value"];
             if (page == null)
@@ -747,6 +754,9 @@ namespace MOCommunicator
                     driveRequest.AddHeader("Authorization", "Bearer " + token);
                     var driveResponse = await client.ExecuteAsync(driveRequest);
                     var driveJson = JObject.Parse(driveResponse.Content);
+                    string driveError = "";
+                    AddNextPages(client, token, driveJson, ref driveError);
+                    if (!string.IsNullOrEmpty(driveError)) Console.WriteLine("Error fetching SharePoint items: " + driveError);
 
                     // With no "value" array or no matching drive, the method returns an empty list
                     // without listing any items.
@@ -812,8 +822,9 @@ namespace MOCommunicator
         /// <summary>
         /// Resolves the site first and then lists all of its drives as id/name pairs. siteUrl is
         /// appended after /sites/ as given, and the id from that response is used for the drives
-        /// request. Nothing is caught here: a failed lookup, a body that is not JSON, or a missing
-        /// "value" array surfaces as an exception to the caller.
+        /// request. Nothing is caught here: a failed lookup, a body that is not JSON, a missing
+        /// "value" array or a further page of drives that fails surfaces as an exception to the
+        /// caller.
         /// </summary>
         public async Task<List<(string Id, string Name)>> GetDrivesAsync(string token, string siteUrl)
         {
@@ -828,6 +839,9 @@ namespace MOCommunicator
             driveRequest.AddHeader("Authorization", "Bearer " + token);
             var driveResponse = await client.ExecuteAsync(driveRequest);
             var driveJson = JObject.Parse(driveResponse.Content);
+            string driveError = "";
+            AddNextPages(client, token, driveJson, ref driveError);
+            if (!string.IsNullOrEmpty(driveError)) throw new Exception(driveError);
             foreach (var drive in driveJson["value"])
             {
                 string id = drive["id"].ToString();

@@ -5,8 +5,8 @@
  * sites/<site>/(drives/<library>/, pages/, visibility.txt), versions/<item path>/<versionId>.
  * Ids are the base64url (no padding) of the path under the tenant folder; a site's or user's id is its
  * folder name; "root" is a drive's root. POSTs write files (a posted message becomes an .eml via MimeKit).
- * The sites search and drive folder children come in pages as Graph's do: $top entries (else the PageSize
- * setting, e.g. --PageSize 2; 200 by default) and an "@odata.nextLink" while entries remain.
+ * Every listing comes in pages as Graph's do: $top entries (else the PageSize setting, e.g. --PageSize 2;
+ * 200 by default) and an "@odata.nextLink" while entries remain.
  * Start: dotnet run --project stubs/GraphServer -- <dataDir> --urls http://127.0.0.1:5080
  * Tests: var app = StandInServer.Create(dir, ["--urls", "http://127.0.0.1:0"]); await app.StartAsync();
  */
@@ -76,12 +76,8 @@ public static class StandInServer
             if (dir) j["folder"] = new { childCount = Directory.EnumerateFileSystemEntries(f).Count() }; else j["file"] = new { };
             return j;
         }
-        IResult Children(HttpContext c, string? f, bool paged)
-        {
-            if (f == null || !Directory.Exists(f)) return NotFound("The item");
-            var v = Directory.EnumerateFileSystemEntries(f).Order().Select(x => Item(c, x));
-            return paged ? Page(c, v) : List(v);
-        }
+        IResult Children(HttpContext c, string? f) =>
+            f != null && Directory.Exists(f) ? Page(c, Directory.EnumerateFileSystemEntries(f).Order().Select(x => Item(c, x))) : NotFound("The item");
         // One page of a paged listing: $top entries (else pageSize) from $skiptoken on, and the link to the next page while entries remain.
         IResult Page(HttpContext c, IEnumerable<object> v)
         {
@@ -133,13 +129,13 @@ public static class StandInServer
         app.MapGet("/v1.0/sites/{s}", (HttpContext c, string s) =>
             Site(c, s) != null ? Results.Json(new { id = s, name = s, webUrl = $"{Base(c)}/sites/{s}" }) : NotFound("The site"));
         app.MapGet("/v1.0/sites/{s}/drives", (HttpContext c, string s) => Site(c, s) is string f
-            ? List(Dirs(Path.Combine(f, "drives")).Select(d => new { id = IdOf(c, d), name = Path.GetFileName(d), driveType = "documentLibrary" })) : NotFound("The site"));
+            ? Page(c, Dirs(Path.Combine(f, "drives")).Select(d => new { id = IdOf(c, d), name = Path.GetFileName(d), driveType = "documentLibrary" })) : NotFound("The site"));
         app.MapGet("/v1.0/sites/{s}/pages", (HttpContext c, string s) => Site(c, s) is string f
-            ? List(Files(Path.Combine(f, "pages")).Select(p => new { id = IdOf(c, p), name = Path.GetFileName(p), title = Path.GetFileNameWithoutExtension(p), webUrl = $"{Base(c)}/sites/{s}/SitePages/{Path.GetFileName(p)}" }))
+            ? Page(c, Files(Path.Combine(f, "pages")).Select(p => new { id = IdOf(c, p), name = Path.GetFileName(p), title = Path.GetFileNameWithoutExtension(p), webUrl = $"{Base(c)}/sites/{s}/SitePages/{Path.GetFileName(p)}" }))
             : NotFound("The site"));
         foreach (var p in new[] { "/v1.0/drives/{d}/items/{i}/children", "/v1.0/sites/{s}/drives/{d}/root/children", "/v1.0/sites/{s}/drives/{d}/items/{i}/children",
                                   "/v1.0/users/{u}/drive/root/children", "/v1.0/users/{u}/drive/items/{i}/children" })
-            app.MapGet(p, (HttpContext c, string? u, string? d, string? i) => Children(c, Node(c, u, d, i), u == null));
+            app.MapGet(p, (HttpContext c, string? u, string? d, string? i) => Children(c, Node(c, u, d, i)));
         foreach (var p in new[] { "/v1.0/drives/{d}/items/{i}/content", "/v1.0/users/{u}/drive/items/{i}/content" })
             app.MapGet(p, (HttpContext c, string? u, string? d, string i) => Content(Node(c, u, d, i)));
         app.MapGet("/v1.0/drives/{d}/items/{i}", (HttpContext c, string d, string i) =>
@@ -153,13 +149,13 @@ public static class StandInServer
             Content(Node(c, null, d, i) is string f ? In(T(c), $"versions/{Path.GetRelativePath(T(c), f)}/{v}") : null));
 
         // Directory
-        app.MapGet("/v1.0/users", (HttpContext c) => List(Dirs(Path.Combine(T(c), "users")).Select(f =>
+        app.MapGet("/v1.0/users", (HttpContext c) => Page(c, Dirs(Path.Combine(T(c), "users")).Select(f =>
         {
             var id = Path.GetFileName(f);
             var mail = $"{id}@{Domain(c)}";
             return new { id, displayName = (string?)Read(Path.Combine(f, "user.json"))?["displayName"] ?? id, mail, userPrincipalName = mail };
         })));
-        app.MapGet("/v1.0/domains", (HttpContext c) => List([new { id = Domain(c), isDefault = true, isVerified = true }]));
+        app.MapGet("/v1.0/domains", (HttpContext c) => Page(c, [new { id = Domain(c), isDefault = true, isVerified = true }]));
 
         // Folder kinds: mail folders, calendars, task folders, contact folders (folders are directories).
         void Kind(string route, string sub, string key, bool nested, string? items, string? one)
@@ -172,7 +168,7 @@ public static class StandInServer
                 ["id"] = IdOf(c, f), [key] = Path.GetFileName(f), ["parentFolderId"] = IdOf(c, Path.GetDirectoryName(f)!),
                 ["childFolderCount"] = Dirs(f).Count(), ["totalItemCount"] = Files(f).Count(),
             };
-            IResult Get(HttpContext c, string u, string? id) => F(c, u, id) is string f ? List(Dirs(f).Select(d => Folder(c, d))) : NotFound("The folder");
+            IResult Get(HttpContext c, string u, string? id) => F(c, u, id) is string f ? Page(c, Dirs(f).Select(d => Folder(c, d))) : NotFound("The folder");
             async Task<IResult> Post(HttpContext c, string u, string? id)
             {
                 if (F(c, u, id) is not string f) return NotFound("The folder");
@@ -190,7 +186,7 @@ public static class StandInServer
             if (items == null) return;
             // Items are Graph JSON files, stored without "id"; the id is added on read.
             app.MapGet($"{r}/{{id}}/{items}", (HttpContext c, string u, string id) =>
-                F(c, u, id) is string f ? List(Files(f, "*.json").Select(x => Json(c, x))) : NotFound("The folder"));
+                F(c, u, id) is string f ? Page(c, Files(f, "*.json").Select(x => Json(c, x))) : NotFound("The folder"));
             app.MapGet($"/v1.0/users/{{u}}/{one}/{{id}}", (HttpContext c, string u, string id) =>
                 At(c, $"users/{u}/{sub}", id) is string f && File.Exists(f) ? Results.Json(Json(c, f)) : NotFound("The item"));
             app.MapPost($"{r}/{{id}}/{items}", async (HttpContext c, string u, string id) =>
@@ -211,7 +207,7 @@ public static class StandInServer
         // Mail messages are .eml files.
         object Message(HttpContext c, string f, MimeMessage m) => new { id = IdOf(c, f), subject = m.Subject, receivedDateTime = Time(m.Date.UtcDateTime) };
         app.MapGet("/v1.0/users/{u}/mailFolders/{id}/messages", (HttpContext c, string u, string id) =>
-            At(c, $"users/{u}/mail", id) is string f && Directory.Exists(f) ? List(Files(f, "*.eml").Select(x => Message(c, x, MimeMessage.Load(x)))) : NotFound("The folder"));
+            At(c, $"users/{u}/mail", id) is string f && Directory.Exists(f) ? Page(c, Files(f, "*.eml").Select(x => Message(c, x, MimeMessage.Load(x)))) : NotFound("The folder"));
         app.MapGet("/v1.0/users/{u}/messages/{id}/$value", (HttpContext c, string u, string id) =>
             At(c, $"users/{u}/mail", id) is string f && File.Exists(f) ? Results.File(f, "message/rfc822") : NotFound("The message"));
         app.MapPost("/v1.0/users/{u}/mailFolders/{id}/messages", async (HttpContext c, string u, string id) =>

@@ -51,7 +51,7 @@ namespace BackEnd.Tests
         [Fact]
         public void MigratesTheMailFolderTreeAndItsMessages()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             Job job = MailboxJob("adele");
             job.isEmailSelected = true;
 
@@ -65,7 +65,7 @@ namespace BackEnd.Tests
         [Fact]
         public void MigratesTheCalendarsEventsAndAddsOneHistoryEntryForIt()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             Job job = MailboxJob("adele");
             job.isCalendarSelected = true;
 
@@ -79,7 +79,7 @@ namespace BackEnd.Tests
         [Fact]
         public void MigratesTheContactsWithTheirChildFolder()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             Job job = MailboxJob("adele");
             job.isContactsSelected = true;
 
@@ -92,7 +92,7 @@ namespace BackEnd.Tests
         [Fact]
         public void MigratesTheTasks()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             Job job = MailboxJob("adele");
             job.isTasksSelected = true;
 

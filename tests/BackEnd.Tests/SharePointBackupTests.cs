@@ -23,7 +23,7 @@ namespace BackEnd.Tests
         [Fact]
         public void BacksUpEachOfTheSitesLibraries()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
             env.AddFile("sites/hr/drives/Forms/Travel/claim.txt", 30);
 
             Assert.Equal(0, env.RunBackend(SitesJob(env, new Items { Id = "hr", Name = "hr", isSelected = true })));

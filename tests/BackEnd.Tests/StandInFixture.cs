@@ -10,8 +10,7 @@ namespace BackEnd.Tests
     /// <summary>
     /// One test's world: a temp data folder, a temp copy of the sample tenants served by the
     /// stand-in server on a free loopback port, a destination folder, and the settings pointing at
-    /// them. pageSize is how many entries the server's paged listings (sites, drive folders) give
-    /// per page.
+    /// them. pageSize is how many entries each of the server's listings gives per page.
     /// </summary>
     public sealed class StandInFixture : IDisposable
     {
