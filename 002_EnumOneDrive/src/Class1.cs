@@ -233,10 +233,12 @@ namespace EnumOneDrive
 
                         // Create processing task
                         await UserDrive(UID, objLogger, initialStatus);
-                        // UserDrive catches its own exceptions and returns early on token or
-                        // listing errors. It therefore returns normally in those cases too, and
-                        // this completed status is written after it.
-                        objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.OneDrive, StatusEnum.UserCompleted, null);
+                        // UserDrive catches its own exceptions and returns normally. A token or
+                        // listing error or a stop sets the shared status to Failed or Stopped and
+                        // writes the user's record, so the completed status is written only
+                        // while it still reads Running.
+                        if (initialStatus.Status == "Running")
+                            objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.OneDrive, StatusEnum.UserCompleted, null);
                         fileProgressStatusService.Write(initialStatus, false);
                     }
                     finally
@@ -254,8 +256,9 @@ namespace EnumOneDrive
         }
         /// <summary>
         /// Gets a token, builds this user's root folder path and lists the first level of items. It
-        /// then hands everything to ProcessDriveItems. Token or listing errors are logged and the
-        /// method returns without touching disk. Any other exception is logged and swallowed.
+        /// then hands everything to ProcessDriveItems. Token or listing errors are logged, the user
+        /// is marked Failed and the method returns without touching disk. Any other exception is
+        /// logged and swallowed.
         /// </summary>
         public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus)
         {
@@ -263,7 +266,7 @@ namespace EnumOneDrive
             try
             {
                 string userID = UserID.UserId;
-                logger = new LogGenerator("UserID", "");
+                logger = new LogGenerator(userID, m_jobid);
 
                 // 2. Auth & Token
                 TokkenHandler _TH = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
@@ -274,6 +277,8 @@ namespace EnumOneDrive
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[Error]: {error}", 261, "UserDrive");
+                    objMappingService.UpdateStatus(m_jobid, userID, TypeEnum.OneDrive, StatusEnum.Failed, error);
+                    initialStatus.Status = "Failed";
                     return;
                 }
 
@@ -288,6 +293,8 @@ namespace EnumOneDrive
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[API Error]: {error}", 276, "UserDrive");
+                    objMappingService.UpdateStatus(m_jobid, userID, TypeEnum.OneDrive, StatusEnum.Failed, error);
+                    initialStatus.Status = "Failed";
                     return;
                 }
 
@@ -311,7 +318,8 @@ namespace EnumOneDrive
                 //checking if user stopped the process
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                 {
-                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mailbox, StatusEnum.UserNotSubscribed, "stopped by user");
+                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "stopped by user");
+                    initialStatus.Status = "Stopped";
                     return;
                 }
 
@@ -466,17 +474,19 @@ namespace EnumOneDrive
                     try
                     {
                         var executionService = new XmlExecutionStatusService();
-                        // Unlike the other stop checks, this handler is built from the user id,
-                        // and it replaces the job-level handler in the shared field.
-                        m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, userId);
+                        // Like the other stop checks, this handler is keyed by the job id.
+                        m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, m_jobid);
                         //checking if user stopped the process
                         if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
-                            objMappingService.UpdateStatus(m_jobid, userId, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "stopped by user");
-                            return;
+                            objMappingService.UpdateStatus(m_jobid, userId, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "stopped by user");
+                            fi.Status = "Stopped";
+                            // A stop ends the download as a failure, so the caller neither logs it
+                            // as passed nor adds its size to the storage used.
+                            throw new OperationCanceledException("stopped by user");
                         }
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) when (ex is not OperationCanceledException) { }
 
 
 

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using CommonAPI;
 using EnumOneDrive;
 using LocalOprations;
@@ -64,6 +66,27 @@ namespace BackEnd.Tests
             job.SourceCredential.ClientSecret = "wrong";
             env.RunBackend(job);
             Assert.Empty(Directory.GetFiles(env.Destination, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public async Task AStopDuringAFileEndsItBetweenChunks()
+        {
+            using var env = new StandInFixture();
+            for (int i = 1; i <= 3; i++)
+                env.AddFile($"users/adele/drive/Big/big{i}.bin", 10 * 1024 * 1024 + 1);
+            Job job = OneDriveJob(env, "adele");
+            // The stop is asked for as soon as the first file is being written.
+            var stop = Task.Run(() =>
+            {
+                while (Directory.GetFiles(env.Destination, "big1.bin", SearchOption.AllDirectories).Length == 0)
+                    Thread.Sleep(1);
+                new XmlExecutionStatusService().SetStatus(job.Id, StatusEnum.Stopped);
+            });
+
+            env.RunBackend(job);
+
+            await stop.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(0, new FileInfo(Path.Combine(BackupFolder(env), "Big", "big3.bin")).Length);
         }
 
         [Fact]
