@@ -27,7 +27,7 @@ namespace BackEnd.Tests
         [Fact]
         public void BacksUpTheUsersDriveWithEqualBytes()
         {
-            using var env = new StandInFixture();
+            using var env = new StandInFixture(pageSize: 1);
 
             Assert.Equal(0, env.RunBackend(OneDriveJob(env, "adele")));
 
