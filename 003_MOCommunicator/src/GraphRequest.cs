@@ -1,8 +1,9 @@
 /*
  * The one request helper of the Graph operation classes (mail, calendar, task, contact, OneDrive,
- * directory). It sends a RestSharp request to AllConstants.GraphUrl with the caller's bearer token
- * and turns any failure into the error string the migrators read: the Graph error body, else the
- * transport message, else the HTTP status. Each failure is logged once under the calling method.
+ * directory), and the reader of further listing pages for SitesOperations. It sends a RestSharp
+ * request to AllConstants.GraphUrl with the caller's bearer token and turns any failure into the
+ * error string the migrators read: the Graph error body, else the transport message, else the HTTP
+ * status. Each failure is logged once under the calling method.
  */
 using System;
 using System.Collections.Generic;
@@ -84,21 +85,33 @@ namespace MOCommunicator
         }
 
         /// <summary>
-        /// GETs a Graph list and maps each entry of its "value" array, following "@odata.nextLink"
-        /// through the further pages of a long list; empty on failure, and the pages before it when
-        /// a further page fails.
+        /// GETs a Graph list and maps each entry of its "value" array, through all its pages;
+        /// empty on failure, and the pages before it when a further page fails.
         /// </summary>
         internal static List<T> List<T>(string token, string path, Func<JToken, T> map, LogGenerator logger, ref string error,
             [CallerMemberName] string caller = "")
         {
             var json = Json(token, Method.Get, path, logger, ref error, null, caller);
-            var list = (json?["value"] as JArray)?.Select(map).ToList() ?? new List<T>();
-            for (string next = json?["@odata.nextLink"]?.ToString(); !string.IsNullOrEmpty(next); next = json?["@odata.nextLink"]?.ToString())
+            if (json != null) AddNextPages(token, json, logger, ref error, caller);
+            return (json?["value"] as JArray)?.Select(map).ToList() ?? new List<T>();
+        }
+
+        /// <summary>
+        /// Graph returns a long listing in pages: while a page carries "@odata.nextLink", that URL
+        /// is requested and its "value" entries are appended to json's own "value" array, so the
+        /// caller reads the whole listing. A further page that cannot be read ends the listing
+        /// there and describes the cause in error.
+        /// </summary>
+        internal static void AddNextPages(string token, JObject json, LogGenerator logger, ref string error,
+            [CallerMemberName] string caller = "")
+        {
+            JObject page = json;
+            while (page?["@odata.nextLink"]?.ToString() is { Length: > 0 } nextLink && json["value"] is JArray values)
             {
-                json = Json(token, Method.Get, next, logger, ref error, null, caller);
-                list.AddRange((json?["value"] as JArray)?.Select(map) ?? Enumerable.Empty<T>());
+                page = Json(token, Method.Get, nextLink, logger, ref error, null, caller);
+                foreach (var item in page?["value"] ?? new JArray())
+                    values.Add(item);
             }
-            return list;
         }
 
         /// <summary>

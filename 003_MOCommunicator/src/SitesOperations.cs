@@ -46,7 +46,7 @@ namespace MOCommunicator
                 if (response.IsSuccessful)
                 {
                     var json = JObject.Parse(response.Content);
-                    AddNextPages(client, token, json, ref Error);
+                    GraphRequest.AddNextPages(token, json, null, ref Error);
 
                     foreach (var site in json["value"])
                     {
@@ -110,35 +110,6 @@ namespace MOCommunicator
             return sites;
         }
 
-        /// <summary>
-        /// Graph returns a long listing in pages: while a page carries "@odata.nextLink", that URL
-        /// is requested and its "value" entries are appended to json's own "value" array, so the
-        /// caller reads the whole listing. A further page that cannot be read ends the listing
-        /// there and describes the cause in error.
-        /// </summary>
-        private static void AddNextPages(RestClient client, string token, JObject json, ref string error)
-        {
-            string nextLink = json["@odata.nextLink"]?.ToString();
-            while (!string.IsNullOrEmpty(nextLink) && json["value"] is JArray values)
-            {
-                var request = new RestRequest(nextLink, Method.Get);
-                request.AddHeader("Authorization", "Bearer " + token);
-                var response = client.Execute(request);
-                if (!response.IsSuccessful)
-                {
-                    error = $"Status: {response.StatusCode}, Content: {response.Content}";
-                    return;
-                }
-
-                var page = JObject.Parse(response.Content);
-                foreach (var item in page["value"] ?? new JArray())
-                {
-                    values.Add(item);
-                }
-                nextLink = page["@odata.nextLink"]?.ToString();
-            }
-        }
-
 
         /// <summary>
         /// One drive item as returned by the listing methods; IsFolder comes from the presence of
@@ -196,7 +167,7 @@ namespace MOCommunicator
                 var response = await client.ExecuteAsync(request);
                 var json = JObject.Parse(response.Content);
                 string error = "";
-                AddNextPages(client, token, json, ref error);
+                GraphRequest.AddNextPages(token, json, null, ref error);
                 if (!string.IsNullOrEmpty(error)) Console.WriteLine(error);
 
                 if (json["value"] != null)
@@ -250,7 +221,7 @@ namespace MOCommunicator
             var driveResponse = await client.ExecuteAsync(driveRequest);
             var driveJson = JObject.Parse(driveResponse.Content);
             string driveError = "";
-            AddNextPages(client, token, driveJson, ref driveError);
+            GraphRequest.AddNextPages(token, driveJson, null, ref driveError);
             if (!string.IsNullOrEmpty(driveError)) resultList.Add("Listing Error: " + driveError);
 
             // Stays empty unless some drive name contains "Documents"; that empty value is what
@@ -314,7 +285,7 @@ namespace MOCommunicator
             // locally and the walk continues with its parent's next item.
             if (json["value"] == null) return;
             string error = "";
-            AddNextPages(client, token, json, ref error);
+            GraphRequest.AddNextPages(token, json, null, ref error);
             if (!string.IsNullOrEmpty(error)) resultList.Add("Listing Error: " + error);
             foreach (var item in json["value"])
             {
@@ -393,7 +364,7 @@ namespace MOCommunicator
                 Console.WriteLine("erorr is scomr ");
             }
             string pageError = "";
-            AddNextPages(client, token, resJson, ref pageError);
+            GraphRequest.AddNextPages(token, resJson, null, ref pageError);
             if (!string.IsNullOrEmpty(pageError)) Console.WriteLine(pageError);
             // A body without a "value" array, such as an error response, yields an empty list.
             JToken? page = resJson["value"];
@@ -755,7 +726,7 @@ namespace MOCommunicator
                     var driveResponse = await client.ExecuteAsync(driveRequest);
                     var driveJson = JObject.Parse(driveResponse.Content);
                     string driveError = "";
-                    AddNextPages(client, token, driveJson, ref driveError);
+                    GraphRequest.AddNextPages(token, driveJson, null, ref driveError);
                     if (!string.IsNullOrEmpty(driveError)) Console.WriteLine("Error fetching SharePoint items: " + driveError);
 
                     // With no "value" array or no matching drive, the method returns an empty list
@@ -790,7 +761,7 @@ namespace MOCommunicator
                 var response = await client.ExecuteAsync(request);
                 var json = JObject.Parse(response.Content);
                 string error = "";
-                AddNextPages(client, token, json, ref error);
+                GraphRequest.AddNextPages(token, json, null, ref error);
                 if (!string.IsNullOrEmpty(error)) Console.WriteLine("Error fetching SharePoint items: " + error);
 
                 if (json["value"] == null)
@@ -840,7 +811,7 @@ namespace MOCommunicator
             var driveResponse = await client.ExecuteAsync(driveRequest);
             var driveJson = JObject.Parse(driveResponse.Content);
             string driveError = "";
-            AddNextPages(client, token, driveJson, ref driveError);
+            GraphRequest.AddNextPages(token, driveJson, null, ref driveError);
             if (!string.IsNullOrEmpty(driveError)) throw new Exception(driveError);
             foreach (var drive in driveJson["value"])
             {
