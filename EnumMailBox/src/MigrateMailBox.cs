@@ -380,7 +380,7 @@ namespace EnumMailBox
         /// Deeper levels get a throwaway error string, so their failures are logged but do not fail
         /// the user.
         /// </summary>
-        private void MigrateMailFoldersRecursive(MOCommunicator.MailOperations srcService, MOCommunicator.MailOperations desService, string srcUserId, string desUserId, string currentSrcParentId, string currentDesParentId, LogGenerator logger, string srcPath, string desPath, ref string errorForUserMails, Semaphore objSemaphoreForFoldersMails, List<Task> listFoldersList)
+        private void MigrateMailFoldersRecursive(MOCommunicator.MailOperations srcService, MOCommunicator.MailOperations desService, string srcUserId, string desUserId, string currentSrcParentId, string currentDesParentId, LogGenerator logger, string srcPath, string desPath, ref string errorForUserMails, Semaphore objSemaphoreForFoldersMails, List<Task> taskList)
         {
             // One progress record per level. It is written with false before listing, then with
             // true after the destination lookup is built, and again in the finally block.
@@ -492,12 +492,12 @@ namespace EnumMailBox
                         // loop body, so each task captures this iteration's folder and destination
                         // id.
                         Task task = Task.Run(() => MigrateMessagesInFolder(srcUserId, desUserId, newDesFolderId, folder.id, srcService, desService, logger, NewSrcPath, NewDesPath, objSemaphoreForFoldersMails));
-                        listFoldersList.Add(task);
+                        taskList.Add(task);
 
                         // A separate error string per child, so a failure deep in the tree does
                         // not stop the remaining siblings or mark the whole user failed.
                         var tempForError = "";
-                        MigrateMailFoldersRecursive(srcService, desService, srcUserId, desUserId, folder.id, newDesFolderId, logger, NewSrcPath, NewDesPath, ref tempForError, objSemaphoreForFoldersMails, listFoldersList);
+                        MigrateMailFoldersRecursive(srcService, desService, srcUserId, desUserId, folder.id, newDesFolderId, logger, NewSrcPath, NewDesPath, ref tempForError, objSemaphoreForFoldersMails, taskList);
                     }
                     catch (Exception ex)
                     {
