@@ -230,7 +230,7 @@ namespace EnumMailBox
             // This logger is used only until it is replaced below with the MailBox-suffixed one,
             // for example if the first status update throws.
             LogGenerator logger = new LogGenerator(objMappedUsers.srcUserId + "Mails", m_JobId);
-            XmlUserMappingService historyService = new XmlUserMappingService();
+            XmlUserMappingService objMappingService = new XmlUserMappingService();
             var taskList = new List<Task>();
             // A per-user limit of three concurrent folder message tasks. The recursion acquires a
             // permit before starting each task, and MigrateMessagesInFolder releases it in its
@@ -246,9 +246,9 @@ namespace EnumMailBox
             {
                 // NotStarted is written before waiting on the user semaphore, so users queued
                 // behind the three running ones are still listed.
-                historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.NotStarted);
+                objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.NotStarted);
                 m_objUserSemaphore.WaitOne();
-                historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.InProgress);
+                objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.InProgress);
                 string srcUserId = objMappedUsers.srcUserId;
                 string desUserId = objMappedUsers.desUserId;
                 logger = new LogGenerator(objMappedUsers.srcUserId + "MailBox", m_JobId);
@@ -333,22 +333,22 @@ namespace EnumMailBox
                         if (!string.IsNullOrEmpty(errorForUserMails))
                         {
                             logger?.WriteLog($"[ERROR] Mail migration failed. userId={objMappedUsers.srcUserId}, Error={errorForUserMails}", "MigrateUser");
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Failed, JsonConvertor.GetErrorMessage(errorForUserMails));
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Failed, JsonConvertor.GetErrorMessage(errorForUserMails));
                         }
                         if (!string.IsNullOrEmpty(errorForUserContact))
                         {
                             logger?.WriteLog($"[ERROR] Contacts migration failed. userId={objMappedUsers.srcUserId}, Error={errorForUserContact}", "MigrateUser");
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.Contacts, StatusEnum.Failed, errorForUserContact);
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.Contacts, StatusEnum.Failed, errorForUserContact);
                         }
                         if (!string.IsNullOrEmpty(errorForUserCalender))
                         {
                             logger?.WriteLog($"[ERROR] Calendar migration failed. userId={objMappedUsers.srcUserId}, Error={errorForUserCalender}", "MigrateUser");
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.Calender, StatusEnum.Failed, errorForUserCalender);
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.Calender, StatusEnum.Failed, errorForUserCalender);
                         }
                         if (!string.IsNullOrEmpty(errorForUserTask))
                         {
                             logger?.WriteLog($"[ERROR] Tasks migration failed. userId={objMappedUsers.srcUserId}, Error={errorForUserTask}", "MigrateUser");
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, CommonAPI.TypeEnum.Task, StatusEnum.Failed, errorForUserTask);
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, CommonAPI.TypeEnum.Task, StatusEnum.Failed, errorForUserTask);
                         }
                     }
                     else
@@ -358,11 +358,11 @@ namespace EnumMailBox
                         // otherwise.
                         if (overallStatus == StatusEnum.Stopped || overallStatus == StatusEnum.Cancelled)
                         {
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Cancelled, "Stopped by User");
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Cancelled, "Stopped by User");
                         }
                         else
                         {
-                            historyService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Completed, "Success");
+                            objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.Completed, "Success");
                         }
                     }
                     // Releasing the permit lets the next user task waiting on WaitOne begin its
