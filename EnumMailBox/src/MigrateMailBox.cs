@@ -802,11 +802,11 @@ namespace EnumMailBox
                         }
 
 
-                        Chunk chunks = objQueueWrapper.Dequeue();
+                        Chunk chunk = objQueueWrapper.Dequeue();
                         // Null is the end-of-items sentinel from DownloadMails. A chunk with null
                         // content is a different case, handled below.
-                        if (chunks == null) break;
-                        var content = chunks.Content;
+                        if (chunk == null) break;
+                        var content = chunk.Content;
 
                         // This happens when DownloadSingleMail returned null without setting an
                         // error, for example when the MIME result reported no success.
@@ -833,7 +833,7 @@ namespace EnumMailBox
                         stats.Migrated++;
                         // The item is recorded only after a successful upload, so failed items
                         // stay unrecorded and are tried again on the next run.
-                        itemsDb.InsertItems(chunks.Id);
+                        itemsDb.InsertItems(chunk.Id);
                     }
                     catch (Exception exx)
                     {
