@@ -249,8 +249,6 @@ namespace EnumMailBox
                 objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.NotStarted);
                 m_objUserSemaphore.WaitOne();
                 objMappingService.UpdateStatus(m_JobId, objMappedUsers.srcUserId, TypeEnum.User, StatusEnum.InProgress);
-                string srcUserId = objMappedUsers.srcUserId;
-                string desUserId = objMappedUsers.desUserId;
                 logger = new LogGenerator(objMappedUsers.srcUserId + "MailBox", m_JobId);
                 //Get src graph service
                 MOCommunicator.TokkenHandler objSrcTokken = new MOCommunicator.TokkenHandler(SrcCred.TenantId, SrcCred.ClientId, SrcCred.ClientSecret, logger);
@@ -288,7 +286,7 @@ namespace EnumMailBox
                     // Null parent ids start the walk at the root folders. The walk returns once
                     // every folder has been created and its message task started, not when the
                     // messages are copied. The finally block waits on taskList for those tasks.
-                    MigrateMailFoldersRecursive(objScrMail, objDesMail, srcUserId, desUserId, null, null, logger, srcPath, desPath, ref errorForUserMails, objSemaphoreForFoldersMails, taskList);
+                    MigrateMailFoldersRecursive(objScrMail, objDesMail, objMappedUsers.srcUserId, objMappedUsers.desUserId, null, null, logger, srcPath, desPath, ref errorForUserMails, objSemaphoreForFoldersMails, taskList);
                 }
                 if (m_isCalendarMigration)
                 {
