@@ -152,7 +152,7 @@ namespace EnumMailBox
                     TokkenHandler desTokken = new TokkenHandler(DesCred.TenantId, DesCred.ClientId, DesCred.ClientSecret, logger);
                 // A non-empty error after this call ends the migration before any service is
                 // created.
-                string token = srcTokken.GetToken(ref errorForFetchingCalendars);
+                srcTokken.GetToken(ref errorForFetchingCalendars);
                     if (!string.IsNullOrEmpty(errorForFetchingCalendars))
                     {
                         logger.WriteLog("Failed to get source token: " + errorForFetchingCalendars, 93, "MigrateUser");
