@@ -84,7 +84,7 @@ namespace EnumMailBox
                 m_licenseVersion = licenseVersion;
                 m_DomainName = objJob.DesDomainName;
 
-                LocalOprations.XmlExecutionStatusService ExMigrationService = new LocalOprations.XmlExecutionStatusService();
+                LocalOprations.XmlExecutionStatusService executionStatusService = new LocalOprations.XmlExecutionStatusService();
                 m_JobId = objJob.Id;
                 m_sessionId = objJob.SessionId;
 
@@ -102,7 +102,7 @@ namespace EnumMailBox
 
                 // Built once per run and shared by both CalendarOperations instances and by all
                 // status checks below.
-                m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(ExMigrationService, m_JobId);
+                m_objExecutionHandler = new LocalOprations.CExecutionHandlerForBackend(executionStatusService, m_JobId);
 
 
                 try

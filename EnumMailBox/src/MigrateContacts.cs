@@ -63,7 +63,7 @@ namespace EnumMailBox
             {
                 m_licenseVersion = licenseVersion;
 
-                XmlExecutionStatusService fileExecutionService = new XmlExecutionStatusService();
+                XmlExecutionStatusService executionStatusService = new XmlExecutionStatusService();
 
                 this.m_JobId = objJob.Id;
                 this.m_DomainName = objJob.DesDomainName;
@@ -83,7 +83,7 @@ namespace EnumMailBox
                     ClientSecret = objJob.SourceCredential.ClientSecret
                 };
 
-                m_objExecutionHandler = new CExecutionHandlerForBackend(fileExecutionService, m_JobId);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(executionStatusService, m_JobId);
 
                 // One log per user for the contacts part of the job.
                 LogGenerator logger = new LogGenerator(user.srcUserId + "Contacts", m_JobId);

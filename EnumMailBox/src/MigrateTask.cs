@@ -71,7 +71,7 @@ namespace EnumMailBox
             {
                 m_licenseVersion = licenseVersion;
 
-                XmlExecutionStatusService fileExecutionService = new XmlExecutionStatusService();
+                XmlExecutionStatusService executionStatusService = new XmlExecutionStatusService();
 
                 this.m_JobId = objJob.Id;
                 this.m_DomainName = objJob.DesDomainName;
@@ -91,7 +91,7 @@ namespace EnumMailBox
                     ClientSecret = objJob.SourceCredential.ClientSecret
                 };
 
-                m_objExecutionHandler = new CExecutionHandlerForBackend(fileExecutionService, m_JobId);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(executionStatusService, m_JobId);
 
                 // Log name is the source user id followed by "Tasks", so each user's task run logs
                 // separately within the job.
