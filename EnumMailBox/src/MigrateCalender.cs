@@ -90,7 +90,7 @@ namespace EnumMailBox
 
                 // The log name joins the source user ID with "Calendar", so each user's calendar
                 // run writes to its own log within the job.
-                CommonAPI.LogGenerator ErrorLogGenerator = new CommonAPI.LogGenerator(user.srcUserId + "Calendar", m_JobId);
+                CommonAPI.LogGenerator logger = new CommonAPI.LogGenerator(user.srcUserId + "Calendar", m_JobId);
 
                 // Both credential sets are copied before the execution handler is built, since
                 // MigrateUser reads them as soon as it starts.
@@ -109,11 +109,11 @@ namespace EnumMailBox
                 {
                     // The error string is passed by reference so the caller can read why fetching
                     // failed; exceptions thrown by the migration are logged here and not rethrown.
-                    MigrateUser(user,  ErrorLogGenerator, ref errorForFetchingCalendars);
+                    MigrateUser(user,  logger, ref errorForFetchingCalendars);
                 }
                 catch (Exception exLoop)
                 {
-                    ErrorLogGenerator.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + exLoop.Message + " ", 57, "StartCalenderMigration");
+                    logger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + exLoop.Message + " ", 57, "StartCalenderMigration");
                 }
             }
             catch (Exception ex)
