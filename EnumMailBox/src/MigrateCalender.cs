@@ -146,13 +146,13 @@ namespace EnumMailBox
 
                 // Each tenant gets its own token handler, so source reads and destination writes
                 // authenticate separately with their own credentials.
-                TokkenHandler srcTokken = new TokkenHandler(SrcCred.TenantId, SrcCred.ClientId, SrcCred.ClientSecret,
+                TokkenHandler srcTokkenHandler = new TokkenHandler(SrcCred.TenantId, SrcCred.ClientId, SrcCred.ClientSecret,
                                 logger);
 
-                    TokkenHandler desTokken = new TokkenHandler(DesCred.TenantId, DesCred.ClientId, DesCred.ClientSecret, logger);
+                    TokkenHandler desTokkenHandler = new TokkenHandler(DesCred.TenantId, DesCred.ClientId, DesCred.ClientSecret, logger);
                 // A non-empty error after this call ends the migration before any service is
                 // created.
-                srcTokken.GetToken(ref errorForFetchingCalendars);
+                srcTokkenHandler.GetToken(ref errorForFetchingCalendars);
                     if (!string.IsNullOrEmpty(errorForFetchingCalendars))
                     {
                         logger.WriteLog("Failed to get source token: " + errorForFetchingCalendars, 93, "MigrateUser");
@@ -162,14 +162,14 @@ namespace EnumMailBox
 
                     // The destination service is built before the source service; a failure here
                     // stops the run before any source data is read.
-                    ExchangeService destExchangeService = desTokken.GetExchangeService(ref errorForFetchingCalendars);
+                    ExchangeService destExchangeService = desTokkenHandler.GetExchangeService(ref errorForFetchingCalendars);
                     if (!string.IsNullOrEmpty(errorForFetchingCalendars))
                     {
                         logger.WriteLog("Failed to get destination token: " + errorForFetchingCalendars, 109, "MigrateUser");
                         return;
                     }
 
-                    ExchangeService srcExchangeService = srcTokken.GetExchangeService(ref errorForFetchingCalendars);
+                    ExchangeService srcExchangeService = srcTokkenHandler.GetExchangeService(ref errorForFetchingCalendars);
                     if (!string.IsNullOrEmpty(errorForFetchingCalendars))
                     {
                         logger.WriteLog("Failed to get source exchange service: " + errorForFetchingCalendars, 118, "MigrateUser");
@@ -179,8 +179,8 @@ namespace EnumMailBox
 
                     // The first instance reads from the source tenant and the second writes to the
                     // destination; both share the logger and the execution handler.
-                    CalendarOperations obj = new CalendarOperations(srcExchangeService, srcTokken, logger, m_objExecutionHandler);
-                    CalendarOperations ops = new CalendarOperations(destExchangeService, desTokken, logger, m_objExecutionHandler);
+                    CalendarOperations obj = new CalendarOperations(srcExchangeService, srcTokkenHandler, logger, m_objExecutionHandler);
+                    CalendarOperations ops = new CalendarOperations(destExchangeService, desTokkenHandler, logger, m_objExecutionHandler);
                     string SrcPath = objMappedUsers.srcUserId ;
                     string DesPath = objMappedUsers.desUserId;
                     // Null parent IDs start the walk at the top level of both mailboxes, and the

@@ -120,12 +120,12 @@ namespace EnumMailBox
                 string desUserId = objMappedUsers.desUserId;
 
                 // Source first, so a bad source credential stops before the destination is touched.
-                TokkenHandler srctokkenHandler = new TokkenHandler(
+                TokkenHandler srcTokkenHandler = new TokkenHandler(
                     SrcCred.TenantId,
                     SrcCred.ClientId,
                     SrcCred.ClientSecret,
                     logger);
-                srctokkenHandler.GetToken(ref errorForFetchingContacts);
+                srcTokkenHandler.GetToken(ref errorForFetchingContacts);
                 if (!string.IsNullOrEmpty(errorForFetchingContacts))
                 {
                     logger.WriteLog("Failed to get source token: " + errorForFetchingContacts, 131, "MigrateUser");
@@ -133,12 +133,12 @@ namespace EnumMailBox
                 }
                 errorForFetchingContacts = "";
 
-                TokkenHandler destokkenHandler = new TokkenHandler(
+                TokkenHandler desTokkenHandler = new TokkenHandler(
                     DesCred.TenantId,
                     DesCred.ClientId,
                     DesCred.ClientSecret,
                     logger);
-                destokkenHandler.GetToken(ref errorForFetchingContacts);
+                desTokkenHandler.GetToken(ref errorForFetchingContacts);
                 if (!string.IsNullOrEmpty(errorForFetchingContacts))
                 {
                     logger.WriteLog("Failed to get destination token: " + errorForFetchingContacts, 144, "MigrateUser");
@@ -147,8 +147,8 @@ namespace EnumMailBox
                 errorForFetchingContacts = "";
 
                 // Source reads and destination writes each go through their own tenant's token.
-                ContactOperations contactOps_src = new ContactOperations(srctokkenHandler, logger, this.m_objExecutionHandler);
-                ContactOperations contactOps_des = new ContactOperations(destokkenHandler, logger, this.m_objExecutionHandler);
+                ContactOperations contactOps_src = new ContactOperations(srcTokkenHandler, logger, this.m_objExecutionHandler);
+                ContactOperations contactOps_des = new ContactOperations(desTokkenHandler, logger, this.m_objExecutionHandler);
 
                 // Display paths for progress and history; each level appends "/<folder name>".
                 string SourceUserPath = objMappedUsers.srcUserId;

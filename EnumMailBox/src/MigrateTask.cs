@@ -129,14 +129,14 @@ namespace EnumMailBox
                 string DestinationRootFolderId = objMappedUsers.desUserId;
 
                 // Initialize TokkenHandler instances for source and destination
-                TokkenHandler srctokkenHandler = new TokkenHandler(
+                TokkenHandler srcTokkenHandler = new TokkenHandler(
                     SrcCred.TenantId,
                     SrcCred.ClientId,
                     SrcCred.ClientSecret,
                     logger);
                 // The source token is requested before anything else, so a bad source credential
                 // stops the user before any destination call is made.
-                srctokkenHandler.GetToken(ref errorForFetchingTasks);
+                srcTokkenHandler.GetToken(ref errorForFetchingTasks);
                 if (!string.IsNullOrEmpty(errorForFetchingTasks))
                 {
                     logger.WriteLog("Failed to get source token: " + errorForFetchingTasks, 90, "MigrateUser");
@@ -149,13 +149,13 @@ namespace EnumMailBox
                     errorForFetchingTasks = "";
                 }
 
-                TokkenHandler destokkenHandler = new TokkenHandler(
+                TokkenHandler desTokkenHandler = new TokkenHandler(
                     DesCred.TenantId,
                     DesCred.ClientId,
                     DesCred.ClientSecret,
                     logger);
                 // Get ExchangeService instances
-                ExchangeService destinationService = destokkenHandler.GetExchangeService(ref errorForFetchingTasks);
+                ExchangeService destinationService = desTokkenHandler.GetExchangeService(ref errorForFetchingTasks);
                 if (!string.IsNullOrEmpty(errorForFetchingTasks))
                 {
                     logger.WriteLog("Failed to get destination token: " + errorForFetchingTasks, 106, "MigrateUser");
@@ -164,7 +164,7 @@ namespace EnumMailBox
 
                 // The source service is built after the destination one and is checked the same
                 // way.
-                ExchangeService sourceService = srctokkenHandler.GetExchangeService(ref errorForFetchingTasks);
+                ExchangeService sourceService = srcTokkenHandler.GetExchangeService(ref errorForFetchingTasks);
                 if (!string.IsNullOrEmpty(errorForFetchingTasks))
                 {
                     logger.WriteLog("Failed to get source exchange service: " + errorForFetchingTasks, 114, "MigrateUser");
@@ -172,8 +172,8 @@ namespace EnumMailBox
                 }
 
                 // Build TaskOperations instances with the matching TokkenHandler and Service
-                TaskOperations taskOps_srv = new TaskOperations(sourceService, logger, srctokkenHandler, this.m_objExecutionHandler);
-                TaskOperations taskOps_des = new TaskOperations(destinationService, logger, destokkenHandler, this.m_objExecutionHandler);
+                TaskOperations taskOps_srv = new TaskOperations(sourceService, logger, srcTokkenHandler, this.m_objExecutionHandler);
+                TaskOperations taskOps_des = new TaskOperations(destinationService, logger, desTokkenHandler, this.m_objExecutionHandler);
 
                 // Paths start as the user ids and grow by "/" plus the lower-cased folder name at
                 // each level; they are used only for progress and history.
