@@ -179,13 +179,13 @@ namespace EnumMailBox
 
                     // The first instance reads from the source tenant and the second writes to the
                     // destination; both share the logger and the execution handler.
-                    CalendarOperations obj = new CalendarOperations(srcExchangeService, srcTokkenHandler, logger, m_objExecutionHandler);
-                    CalendarOperations ops = new CalendarOperations(destExchangeService, desTokkenHandler, logger, m_objExecutionHandler);
+                    CalendarOperations calendarOps_src = new CalendarOperations(srcExchangeService, srcTokkenHandler, logger, m_objExecutionHandler);
+                    CalendarOperations calendarOps_des = new CalendarOperations(destExchangeService, desTokkenHandler, logger, m_objExecutionHandler);
                     string SrcPath = objMappedUsers.srcUserId ;
                     string DesPath = objMappedUsers.desUserId;
                     // Null parent IDs start the walk at the top level of both mailboxes, and the
                     // user IDs seed the display paths that each level extends with folder names.
-                    MigrateFoldersRecursive(obj, ops, srcUserId, desUserId, null, null, logger, SrcPath, DesPath);
+                    MigrateFoldersRecursive(calendarOps_src, calendarOps_des, srcUserId, desUserId, null, null, logger, SrcPath, DesPath);
             }
             catch (Exception ex)
             {

@@ -172,7 +172,7 @@ namespace EnumMailBox
                 }
 
                 // Build TaskOperations instances with the matching TokkenHandler and Service
-                TaskOperations taskOps_srv = new TaskOperations(sourceService, logger, srcTokkenHandler, this.m_objExecutionHandler);
+                TaskOperations taskOps_src = new TaskOperations(sourceService, logger, srcTokkenHandler, this.m_objExecutionHandler);
                 TaskOperations taskOps_des = new TaskOperations(destinationService, logger, desTokkenHandler, this.m_objExecutionHandler);
 
                 // Paths start as the user ids and grow by "/" plus the lower-cased folder name at
@@ -181,7 +181,7 @@ namespace EnumMailBox
                 string DestUserPath = objMappedUsers.desUserId;
 
                 MigrateTaskFoldersRecursive(
-                    taskOps_srv,
+                    taskOps_src,
                     taskOps_des,
                     SourceRootFolderId,
                     DestinationRootFolderId,
