@@ -125,8 +125,8 @@ namespace EnumMailBox
         {
             try
             {
-                string SourceRootFolderId = objMappedUsers.srcUserId;
-                string DestinationRootFolderId = objMappedUsers.desUserId;
+                string srcUserId = objMappedUsers.srcUserId;
+                string desUserId = objMappedUsers.desUserId;
 
                 // Initialize TokkenHandler instances for source and destination
                 TokkenHandler srcTokkenHandler = new TokkenHandler(
@@ -183,8 +183,8 @@ namespace EnumMailBox
                 MigrateTaskFoldersRecursive(
                     taskOps_src,
                     taskOps_des,
-                    SourceRootFolderId,
-                    DestinationRootFolderId,
+                    srcUserId,
+                    desUserId,
                     null,  // start at root
                     null,  // start at root
                     logger, SourceUserPath, DestUserPath);
