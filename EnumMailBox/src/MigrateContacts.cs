@@ -420,8 +420,8 @@ namespace EnumMailBox
           ContactOperations srcService, ContactOperations desService, string srcUserId, string desUserId, string SrcPath, string DesPath)
         {
             // Built before the try so the finally block always has something to record.
-            FileProgressStatus FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing Contacts", logger);
-            FileProgressStatus.Type = "Contacts";
+            FileProgressStatus fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing Contacts", logger);
+            fileProgress.Type = "Contacts";
             try
             {
                 MigrationStats stats = new MigrationStats();
@@ -434,9 +434,9 @@ namespace EnumMailBox
                 }
 
                 stats.Total = contacts.Count;
-                FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
-                FileProgressStatus.Type = "Contacts";
-                m_objUserProgressService.Write(FileProgressStatus);
+                fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
+                fileProgress.Type = "Contacts";
+                m_objUserProgressService.Write(fileProgress);
 
                 // Progress is written every six items.
                 int MigratedItems = 0;
@@ -446,9 +446,9 @@ namespace EnumMailBox
                     {
                         if (MigratedItems > 5)
                         {
-                            FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
-                            FileProgressStatus.Type = "Contacts";
-                            this.m_objUserProgressService.Write(FileProgressStatus);
+                            fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
+                            fileProgress.Type = "Contacts";
+                            this.m_objUserProgressService.Write(fileProgress);
                             MigratedItems = 0;
                         }
                         MigratedItems++;
@@ -506,9 +506,9 @@ namespace EnumMailBox
                 }
 
                 // Final counts; a stop above returns before this write.
-                FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
-                FileProgressStatus.Type = "Contacts";
-                m_objUserProgressService.Write(FileProgressStatus, true);
+                fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
+                fileProgress.Type = "Contacts";
+                m_objUserProgressService.Write(fileProgress, true);
             }
             catch (Exception ex)
             {
@@ -521,8 +521,8 @@ namespace EnumMailBox
                     // One history entry per folder, marked Stopped when the job was stopped or
                     // cancelled.
                     MigrationHistoryService migrationHistoryService = new MigrationHistoryService(m_JobId, m_SessionId, TypeEnum.Contacts, desUserId);
-                    FileProgressStatus.Status = IsStopRequested() ? "Stopped" : "Completed";
-                    migrationHistoryService.Add(FileProgressStatus);
+                    fileProgress.Status = IsStopRequested() ? "Stopped" : "Completed";
+                    migrationHistoryService.Add(fileProgress);
                 }
                 catch
                 {

@@ -488,8 +488,8 @@ namespace EnumMailBox
         {
             // Created before the try so the finally block always has a status object to record in
             // history.
-            FileProgressStatus FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing Tasks", logger);
-            FileProgressStatus.Type = "Tasks";
+            FileProgressStatus fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing Tasks", logger);
+            fileProgress.Type = "Tasks";
             try
             {
                 MigrationStats stats = new MigrationStats();
@@ -505,9 +505,9 @@ namespace EnumMailBox
                 }
 
                 stats.Total = tasks.Count;
-                FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
+                fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
                 stats.Migrated = 0;
-                m_objUserProgressService.Write(FileProgressStatus);
+                m_objUserProgressService.Write(fileProgress);
 
                 // Counts items since the last progress write. It reaches 6 after six items, and
                 // the check before the seventh item writes stats and resets it, so progress is
@@ -520,8 +520,8 @@ namespace EnumMailBox
 
                         if (MigratedItems > 5)
                         {
-                            FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
-                            this.m_objUserProgressService.Write(FileProgressStatus);
+                            fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
+                            this.m_objUserProgressService.Write(fileProgress);
                             MigratedItems = 0;
                         }
                         MigratedItems++;
@@ -589,8 +589,8 @@ namespace EnumMailBox
                 }
                 // Final counts are written once the loop ends; an early return on stop skips this
                 // write.
-                FileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
-                m_objUserProgressService.Write(FileProgressStatus, true);
+                fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
+                m_objUserProgressService.Write(fileProgress, true);
 
             }
             catch (Exception)
@@ -607,13 +607,13 @@ namespace EnumMailBox
                     MigrationHistoryService migrationHistoryService = new MigrationHistoryService(m_JobId, m_SessionId, TypeEnum.Tasks, desUserId);
                     if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                     {
-                        FileProgressStatus.Status = "Stopped";
-                        migrationHistoryService.Add(FileProgressStatus);
+                        fileProgress.Status = "Stopped";
+                        migrationHistoryService.Add(fileProgress);
                     }
                     else
                     {
-                        FileProgressStatus.Status = " Completed";
-                        migrationHistoryService.Add(FileProgressStatus);
+                        fileProgress.Status = " Completed";
+                        migrationHistoryService.Add(fileProgress);
                     }
                 }
                 catch
