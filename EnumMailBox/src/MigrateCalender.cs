@@ -287,9 +287,9 @@ namespace EnumMailBox
                 {
                     try
                     {
-                        CommonAPI.FileProgressStatus fp = LocalOprations.XmlFileProgressService.InitProgressStatus(
+                        CommonAPI.FileProgressStatus folderProgress = LocalOprations.XmlFileProgressService.InitProgressStatus(
                             srcUserId, m_JobId, new CommonAPI.MigrationStats(), SrcPath, DesPath, $"Processing folder: {folder.DisplayName}", logger);
-                        fp.Type = "CalenderFolder";
+                        folderProgress.Type = "CalenderFolder";
                         // Rechecked for every folder, so a stop or pause takes effect between
                         // siblings without finishing the level.
                         status = m_objExecutionHandler.GetCurrentJobStatus();
@@ -308,7 +308,7 @@ namespace EnumMailBox
                         // copied, so a rerun fills in items that ItemsDb has not recorded.
                         if (desFolderMap.ContainsKey(cleanSrcFolderName))
                         {
-                            fp.Status = "Duplicate";
+                            folderProgress.Status = "Duplicate";
                             // Folder already exists, use its Destination ID
                             currentDesFolderId = desFolderMap[cleanSrcFolderName];
                             logger.WriteLog($"Info: Folder already exists in destination: {folder.DisplayName}", 274, "MigrateFoldersRecursive");
@@ -320,9 +320,9 @@ namespace EnumMailBox
                             // Either an error text or a null folder ID counts as a failed create.
                             if (!string.IsNullOrEmpty(errorMsg) || newDesFolderId == null)
                             {
-                                fp.Status = "Failed";
+                                folderProgress.Status = "Failed";
                                 logger.WriteLog($"Error: Failed to create folder '{folder.DisplayName}' in destination. Error: {errorMsg}", 288, "MigrateFoldersRecursive");
-                                m_objUserProgressService.Write(fp, true);
+                                m_objUserProgressService.Write(folderProgress, true);
                                 // The folder's events and subfolders are skipped because there is
                                 // no destination folder to put them in.
                                 continue; // Skip content migration and recursion for this folder
@@ -332,10 +332,10 @@ namespace EnumMailBox
                             // cleaned name, such as "Work" after "work", reuse this folder and
                             // have its events copied into it.
                             desFolderMap.Add(cleanSrcFolderName, currentDesFolderId);
-                            fp.Status = "Created";
+                            folderProgress.Status = "Created";
                             logger.WriteLog($"Success: Created folder '{folder.DisplayName}' in destination", 297, "MigrateFoldersRecursive");
                         }
-                        m_objUserProgressService.Write(fp, true);
+                        m_objUserProgressService.Write(folderProgress, true);
 
                         // Migrate Content for this folder
                         MigrateCalendarEventsInFolder(srcService, desService, srcUserId, desUserId, folder.Id, currentDesFolderId, logger, currentSrcPath, currentDesPath);

@@ -285,8 +285,8 @@ namespace EnumMailBox
                 {
                     try
                     {
-                        FileProgressStatus fileProgressStatus = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger);
-                        fileProgressStatus.Type = "TaskFolders";
+                        FileProgressStatus folderProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, new MigrationStats(), SrcPath, DesPath, $"Processing folder: {srcFolder.DisplayName}", logger);
+                        folderProgress.Type = "TaskFolders";
                         // Checked again per folder, so a stop request takes effect between sibling
                         // folders, not only between levels.
                         currState = this.m_objExecutionHandler.GetCurrentJobStatus();
@@ -309,7 +309,7 @@ namespace EnumMailBox
                         // 1️⃣ Check if folder already exists in destination
                         if (desFolderDict.ContainsKey(folderName))
                         {
-                            fileProgressStatus.Status = "Duplicate";
+                            folderProgress.Status = "Duplicate";
                             // Folder exists - use existing ID
                             newDesFolderId = desFolderDict[folderName];
                             logger.WriteLog($"Info: Task folder already exists in destination: {srcFolder.DisplayName}", 286, "MigrateTaskFoldersRecursive");
@@ -326,8 +326,8 @@ namespace EnumMailBox
                             if (!string.IsNullOrEmpty(error) || newDesFolder == null)
                             {
                                 logger.WriteLog($"Error: Failed to create task folder '{srcFolder.DisplayName}'. Error: {error}", 299, "MigrateTaskFoldersRecursive");
-                                fileProgressStatus.Status = "Failed";
-                                this.m_objUserProgressService.Write(fileProgressStatus, true);
+                                folderProgress.Status = "Failed";
+                                this.m_objUserProgressService.Write(folderProgress, true);
                                 // On a failed create, this folder's tasks and its whole subtree
                                 // are skipped, and the loop moves on to the next sibling.
                                 continue;
@@ -342,7 +342,7 @@ namespace EnumMailBox
 
                             logger.WriteLog($"Success: Created task folder '{srcFolder.DisplayName}'", 308, "MigrateTaskFoldersRecursive");
                         }
-                        this.m_objUserProgressService.Write(fileProgressStatus, true);
+                        this.m_objUserProgressService.Write(folderProgress, true);
 
                         // 3️⃣ Migrate tasks inside this folder
                         MigrateTasksInFolder(
