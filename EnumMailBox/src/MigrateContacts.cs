@@ -376,8 +376,8 @@ namespace EnumMailBox
                 // source folder.
                 if (m_licenseVersion == ToolVersion.Demo)
                 {
-                    ItemsDb demoDb = new ItemsDb(this.m_DomainName, srcUserId, desUserId, TypeEnum.Contacts, srcFolderId, logger);
-                    var itemCount = demoDb.GetItemCount();
+                    ItemsDb itemsDb = new ItemsDb(this.m_DomainName, srcUserId, desUserId, TypeEnum.Contacts, srcFolderId, logger);
+                    var itemCount = itemsDb.GetItemCount();
                     var remainingItems = this.MAX_Item_DEMO - itemCount;
                     if (remainingItems <= 0)
                     {
@@ -426,7 +426,7 @@ namespace EnumMailBox
             {
                 MigrationStats stats = new MigrationStats();
                 // Same key as the Demo count in MigrateContactsInFolder.
-                ItemsDb db = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Contacts, sourceParentFolderId, logger);
+                ItemsDb itemsDb = new ItemsDb(m_DomainName, srcUserId, desUserId, TypeEnum.Contacts, sourceParentFolderId, logger);
 
                 if (contacts == null || contacts.Count == 0)
                 {
@@ -454,7 +454,7 @@ namespace EnumMailBox
                         MigratedItems++;
 
                         // Copied on an earlier run.
-                        if (db.ItemExists(contactInfo.Id))
+                        if (itemsDb.ItemExists(contactInfo.Id))
                         {
                             stats.Skipped++;
                             continue;
@@ -496,7 +496,7 @@ namespace EnumMailBox
                         stats.Migrated++;
                         logger.WriteLog($"Success: Contact migrated. Source ID: {contactInfo.Id} | Name: {contactInfo.DisplayName} | Destination ID: {createdContact}", 497, "MigrateContactItems");
                         // Recorded only now, so a failed contact is tried again on the next run.
-                        db.InsertItems(contactInfo.Id);
+                        itemsDb.InsertItems(contactInfo.Id);
                     }
                     catch (Exception ex)
                     {

@@ -437,8 +437,8 @@ namespace EnumMailBox
                 // nothing is copied.
                 if (m_licenseVersion == ToolVersion.Demo && m_licenseVersion == ToolVersion.Demo)
                 {
-                    ItemsDb obj2 = new ItemsDb(this.m_DomainName, srcUserId, desUserId, TypeEnum.Tasks, srcFolderId, logger);
-                    var itemCount = obj2.GetItemCount();
+                    ItemsDb itemsDb = new ItemsDb(this.m_DomainName, srcUserId, desUserId, TypeEnum.Tasks, srcFolderId, logger);
+                    var itemCount = itemsDb.GetItemCount();
                     var remainingItems = this.MAX_Item_DEMO - itemCount;
                     if (remainingItems <= 0)
                     {
@@ -495,7 +495,7 @@ namespace EnumMailBox
                 MigrationStats stats = new MigrationStats();
                 // Keyed by domain, both user ids, type and source folder id, the same key
                 // MigrateTasksInFolder uses for the Demo count.
-                ItemsDb db = new ItemsDb(
+                ItemsDb itemsDb = new ItemsDb(
                 m_DomainName, srcUserId, desUserId, TypeEnum.Tasks, sourceParentFolderId, logger);
 
                 // An empty list returns at once; the finally block still adds a history entry.
@@ -528,7 +528,7 @@ namespace EnumMailBox
 
                         // Already-copied tasks are counted as Skipped before the stop check, so a
                         // rerun steps past them without extra calls.
-                        if (db.ItemExists(taskInfo.Id))
+                        if (itemsDb.ItemExists(taskInfo.Id))
                         {
                             stats.Skipped++;
                             continue;
@@ -578,7 +578,7 @@ namespace EnumMailBox
                         logger.WriteLog($"Success: Task migrated. Source ID: {taskInfo.Id} | Subject: {taskInfo.Subject} | Destination ID: {createdTask}", 579, "MigrateTasks");
                         // Recorded only after a successful create, so failed tasks are tried again
                         // on the next run.
-                        db.InsertItems(taskInfo.Id);
+                        itemsDb.InsertItems(taskInfo.Id);
                     }
                     catch (Exception ex)
                     {
