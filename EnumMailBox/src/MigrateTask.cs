@@ -258,14 +258,14 @@ namespace EnumMailBox
                 var desFolderDict = new Dictionary<string, string>();
                 if (desFolders != null && desFolders.Count > 0)
                 {
-                    foreach (var f in desFolders)
+                    foreach (var folder in desFolders)
                     {
                         try
                         {
-                            string normalizedName = f.DisplayName.Trim().ToLower();
+                            string normalizedName = folder.DisplayName.Trim().ToLower();
                             if (!desFolderDict.ContainsKey(normalizedName))
                             {
-                                desFolderDict.Add(normalizedName, f.Id);
+                                desFolderDict.Add(normalizedName, folder.Id);
                             }
                         }
                         catch (Exception ex)
