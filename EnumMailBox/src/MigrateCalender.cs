@@ -509,14 +509,14 @@ namespace EnumMailBox
                 m_objUserProgressService.Write(fileProgress, false);
                 // Each event's failure is counted and logged inside the loop so the other events
                 // keep going.
-                foreach (var calanderEvents in calendarEvents)
+                foreach (var calendarEvent in calendarEvents)
                 {
                     try
                     {
                         // ---------------------------------------
                         // 1. Already Migrated Check
                         // ---------------------------------------
-                        if (itemsDb.ItemExists(calanderEvents.Id))
+                        if (itemsDb.ItemExists(calendarEvent.Id))
                         {
                             // An event already recorded in ItemsDb counts as skipped and is not
                             // fetched or created again, which lets a rerun resume.
@@ -533,7 +533,7 @@ namespace EnumMailBox
                       
                         // Events without an ID cannot be fetched or recorded, so they count as
                         // skipped.
-                        if (string.IsNullOrEmpty(calanderEvents.Id))
+                        if (string.IsNullOrEmpty(calendarEvent.Id))
                         {
                             logger.WriteLog("Warning: Skipping event because ID is null or empty.", 525, "MigrateCalendarItems");
                             stats.Skipped++;
@@ -541,12 +541,12 @@ namespace EnumMailBox
                         }
                         var errorMsg = "";
                         // Prefer fetching full content by ID from source
-                        var srcApp = srcService.getEventContent(srcUserId, calanderEvents.Id, ref errorMsg);
+                        var sourceEvent = srcService.getEventContent(srcUserId, calendarEvent.Id, ref errorMsg);
                         // The event is fetched again by ID so the destination copy is built from
                         // the full source content rather than the listing entry.
-                        if (!string.IsNullOrEmpty(errorMsg) || srcApp == null)
+                        if (!string.IsNullOrEmpty(errorMsg) || sourceEvent == null)
                         {
-                            logger.WriteLog("Error: Failed to fetch event details (ID: " + calanderEvents.Id + "). Error: " + errorMsg, 540, "MigrateCalendarItems");
+                            logger.WriteLog("Error: Failed to fetch event details (ID: " + calendarEvent.Id + "). Error: " + errorMsg, 540, "MigrateCalendarItems");
                             stats.Failed++; ;
                             continue;
                         }
@@ -554,17 +554,17 @@ namespace EnumMailBox
                         // Create Event in Destination
                         errorMsg = "";
                         // Either an error text or an empty returned ID counts as a failed create.
-                        string id = desService.CreateAppointmentInTarget(srcApp, destinationParentId, desUserId, ref errorMsg);
+                        string id = desService.CreateAppointmentInTarget(sourceEvent, destinationParentId, desUserId, ref errorMsg);
                         if (!string.IsNullOrEmpty(errorMsg) || string.IsNullOrEmpty(id))
                         {
-                            logger.WriteLog("Error: Failed to create event in destination (Source ID: " + calanderEvents.Id + "). Error: " + errorMsg, 555, "MigrateCalendarItems");
+                            logger.WriteLog("Error: Failed to create event in destination (Source ID: " + calendarEvent.Id + "). Error: " + errorMsg, 555, "MigrateCalendarItems");
                             stats.Failed++;
                             continue;
                         }
                         // The count rises only after a confirmed create, so Migrated plus Skipped
                         // plus Failed covers each processed event.
                         stats.Migrated++;
-                        logger.WriteLog("Success: Event migrated. Source ID: " + calanderEvents.Id + " | Destination ID: " + id, 563, "MigrateCalendarItems");
+                        logger.WriteLog("Success: Event migrated. Source ID: " + calendarEvent.Id + " | Destination ID: " + id, 563, "MigrateCalendarItems");
                         fileProgress = LocalOprations.XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, "Migrating events", logger);
                         // Recording happens only after the destination create succeeds, so an
                         // event whose fetch or create failed is not recorded and is tried again on
@@ -574,14 +574,14 @@ namespace EnumMailBox
                         // 3. ADD ITEM INTO DATABASE
                         // ---------------------------------------
                         itemsDb.InsertItems(
-                            calanderEvents.Id
+                            calendarEvent.Id
                             );
                     }
                     catch (Exception exItem)
                     {
                         // An exception is counted as a failure and the loop moves on to the next
                         // event.
-                        logger.WriteLog("Error: Exception while migrating event (ID: " + calanderEvents.Id + "): " + exItem.Message, 579, "MigrateCalendarItems");
+                        logger.WriteLog("Error: Exception while migrating event (ID: " + calendarEvent.Id + "): " + exItem.Message, 579, "MigrateCalendarItems");
                         stats.Failed++;
                     }
                 }
@@ -599,7 +599,7 @@ namespace EnumMailBox
                 // pause, or threw, using the last progress record built.
                 try
                 {
-                    LocalOprations.MigrationHistoryService hist2 =
+                    LocalOprations.MigrationHistoryService migrationHistoryService =
                         new LocalOprations.MigrationHistoryService(m_JobId, m_sessionId, CommonAPI.TypeEnum.CalenderItem, desUserId);
                     // History is keyed by job, session, item type and destination user. Only
                     // Stopped gives "Stopped by User"; every other status, Paused included, is
@@ -607,12 +607,12 @@ namespace EnumMailBox
                     if (m_objExecutionHandler.GetCurrentJobStatus() == CommonAPI.StatusEnum.Stopped)
                     {
                         fileProgress.Status = "Stopped by User";
-                        hist2.Add(fileProgress);
+                        migrationHistoryService.Add(fileProgress);
                     }
                     else
                     {
                         fileProgress.Status = "Completed";
-                        hist2.Add(fileProgress);
+                        migrationHistoryService.Add(fileProgress);
                     }
                 }
                 catch (Exception exFinal)
