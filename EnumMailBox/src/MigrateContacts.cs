@@ -439,19 +439,19 @@ namespace EnumMailBox
                 m_objUserProgressService.Write(fileProgress);
 
                 // Progress is written every six items.
-                int MigratedItems = 0;
+                int counter = 0;
                 foreach (var contactInfo in contacts)
                 {
                     try
                     {
-                        if (MigratedItems > 5)
+                        if (counter > 5)
                         {
                             fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Contacts", logger);
                             fileProgress.Type = "Contacts";
                             this.m_objUserProgressService.Write(fileProgress);
-                            MigratedItems = 0;
+                            counter = 0;
                         }
-                        MigratedItems++;
+                        counter++;
 
                         // Copied on an earlier run.
                         if (itemsDb.ItemExists(contactInfo.Id))

@@ -512,19 +512,19 @@ namespace EnumMailBox
                 // Counts items since the last progress write. It reaches 6 after six items, and
                 // the check before the seventh item writes stats and resets it, so progress is
                 // written before items 7, 13, 19 and so on.
-                int MigratedItems = 0;
+                int counter = 0;
                 foreach (var taskInfo in tasks)
                 {
                     try
                     {
 
-                        if (MigratedItems > 5)
+                        if (counter > 5)
                         {
                             fileProgress = XmlFileProgressService.InitProgressStatus(srcUserId, m_JobId, stats, SrcPath, DesPath, $"migrating Tasks", logger);
                             this.m_objUserProgressService.Write(fileProgress);
-                            MigratedItems = 0;
+                            counter = 0;
                         }
-                        MigratedItems++;
+                        counter++;
 
                         // Already-copied tasks are counted as Skipped before the stop check, so a
                         // rerun steps past them without extra calls.
