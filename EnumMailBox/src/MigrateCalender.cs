@@ -111,9 +111,9 @@ namespace EnumMailBox
                     // failed; exceptions thrown by the migration are logged here and not rethrown.
                     MigrateUser(user,  logger, ref errorForFetchingCalendars);
                 }
-                catch (Exception exLoop)
+                catch (Exception exUser)
                 {
-                    logger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + exLoop.Message + " ", 57, "StartCalenderMigration");
+                    logger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects   " + exUser.Message + " ", 57, "StartCalenderMigration");
                 }
             }
             catch (Exception ex)

@@ -92,9 +92,9 @@ namespace EnumMailBox
                 {
                     MigrateUser(user, ref errorForFetchingContacts, logger);
                 }
-                catch (Exception iEx1)
+                catch (Exception exUser)
                 {
-                    logger.WriteLog("[Exception] in StartContactMigration of user " + user.srcUserId + ": " + iEx1.Message, 97, "StartContactMigration");
+                    logger.WriteLog("[Exception] in StartContactMigration of user " + user.srcUserId + ": " + exUser.Message, 97, "StartContactMigration");
                 }
             }
             catch (Exception ex)

@@ -101,9 +101,9 @@ namespace EnumMailBox
                 {
                     MigrateUser(user, ref errorForFetchingTasks, logger);
                 }
-                catch (Exception iEx1)
+                catch (Exception exUser)
                 {
-                    logger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects" + "   " + iEx1.Message + " ", 61, "StartTaskMigration");
+                    logger.WriteLog("[Expection] in Migrate StartMigration forloop of User  of migrateContects" + "   " + exUser.Message + " ", 61, "StartTaskMigration");
                 }
             }
             catch (Exception ex)
