@@ -54,7 +54,6 @@ namespace EnumOneDrive
         /// </summary>
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
 
-        private CExecutionHandlerForBackend? m_CExeHandler;
         private CExecutionHandlerForBackend? m_objExecutionHandler;
 
         /// <summary>
@@ -110,7 +109,6 @@ namespace EnumOneDrive
             // This handler is keyed by the job id and is what the stop checks before each user and
             // at each folder level consult.
             m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, objJob.Id);
-            m_CExeHandler = m_objExecutionHandler;
             // 🔹 Execution Status Tracking
 
             for (int i = 0; i < objJob.OneDriveUsersList.Count; i++)
@@ -289,7 +287,7 @@ namespace EnumOneDrive
                 // this tree exceed the usual length limit.
                 string userRootPath = (OperatingSystem.IsWindows() ? @"\\?\" : "") + Path.Combine(destinationPath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
                 // 4. Fetch Root Items
-                List<OneDriveOperations.ItemDetails> rootItems = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler).GetItems("", userID, out error);
+                List<OneDriveOperations.ItemDetails> rootItems = new OneDriveOperations(m_objTokenHandler, logger, m_objExecutionHandler).GetItems("", userID, out error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[API Error]: {error}", 276, "UserDrive");
@@ -417,7 +415,7 @@ namespace EnumOneDrive
                             string folderError = "";
                             // A listing error is logged, but recursion still runs on whatever list
                             // GetItems returned.
-                            var children = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler).GetItems(item.Id, user, out folderError);
+                            var children = new OneDriveOperations(m_objTokenHandler, logger, m_objExecutionHandler).GetItems(item.Id, user, out folderError);
 
                             if (!string.IsNullOrEmpty(folderError)) logger.WriteLog($"[Child API Error]: {folderError}", 372, "ProcessDriveItems");
                             await ProcessDriveItems(children, token, user, currentFolderPath, logger, initialStatus);
@@ -458,7 +456,7 @@ namespace EnumOneDrive
             // requests asynchronous I/O for WriteAsync.
             using (FileStream fileStream = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
             {
-                MOCommunicator.OneDriveOperations _OD = new MOCommunicator.OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
+                MOCommunicator.OneDriveOperations _OD = new MOCommunicator.OneDriveOperations(m_objTokenHandler, m_objLogger, m_objExecutionHandler);
 
                 while (downloadedBytes < fileSize)
                 {
