@@ -78,7 +78,6 @@ namespace EnumOneDrive
         public async Task startBackup(Job objJob, LogGenerator objLogger)
         {
             // Parallel users are limited by  Parallel setting
-            List<Task> tasks = new List<Task>();
             m_jobid = objJob.Id;
 
             // --- Tool (Licencing) Configurations
@@ -98,11 +97,9 @@ namespace EnumOneDrive
 
             if (m_SrcCred == null) return;
 
-            string DestinationPath = objJob.DestinationPath;
-
             // A null destination ends the job before any user status or progress record is
             // written.
-            if (DestinationPath == null) return;
+            if (objJob.DestinationPath == null) return;
 
             // 🔹 Execution Status Tracking
             var executionService = new XmlExecutionStatusService();
@@ -160,7 +157,7 @@ namespace EnumOneDrive
                     FileId = "",
                     FileName = "",
                     SourcePath = $"OneDrive {userID.Id}",
-                    DestinationPath = DestinationPath,
+                    DestinationPath = objJob.DestinationPath,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
                     Type = "OndDreive"
