@@ -110,7 +110,7 @@ namespace EnumOneDrive
 
             for (int i = 0; i < objJob.OneDriveUsersList.Count; i++)
             {
-                var userID = objJob.OneDriveUsersList[i];
+                var user = objJob.OneDriveUsersList[i];
 
                 // If reading the job status throws, the exception is ignored and the user is
                 // processed as if not stopped.
@@ -137,13 +137,13 @@ namespace EnumOneDrive
                     var mail = DemoUserTrack.DemoUserIdMailRetrive();
                     if (string.IsNullOrEmpty(mail) || mail == "Empty")
                     {
-                        DemoUserTrack.DemoUserIDMailSave(userID.Id);
+                        DemoUserTrack.DemoUserIDMailSave(user.Id);
                     }
                     else
                     {
-                        if (userID.Id != mail)
+                        if (user.Id != mail)
                         {
-                            objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "You Used Different User in Demo");
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "You Used Different User in Demo");
                             break;
                         }
                     }
@@ -153,10 +153,10 @@ namespace EnumOneDrive
                 var initialStatus = new FileProgressStatus
                 {
                     JobId = m_jobid,
-                    UserId = userID.Id,
+                    UserId = user.Id,
                     FileId = "",
                     FileName = "",
-                    SourcePath = $"OneDrive {userID.Id}",
+                    SourcePath = $"OneDrive {user.Id}",
                     DestinationPath = objJob.DestinationPath,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
@@ -167,7 +167,7 @@ namespace EnumOneDrive
                 // and no user in the job is backed up.
                 if (m_ToolVersion == ToolVersion.DemoExpired)
                 {
-                    objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Demo Experied");
+                    objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Demo Experied");
                     break;
                 }
                 else
@@ -177,13 +177,13 @@ namespace EnumOneDrive
                         var mail = DemoUserTrack.DemoUserIdMailRetrive();
                         if (string.IsNullOrEmpty(mail) || mail == "Empty")
                         {
-                            DemoUserTrack.DemoUserIDMailSave(userID.Id);
+                            DemoUserTrack.DemoUserIDMailSave(user.Id);
                         }
                         else
                         {
-                            if (userID.Id != mail)
+                            if (user.Id != mail)
                             {
-                                objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "You Used Different User in Demo");
+                                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "You Used Different User in Demo");
                                 break;
                             }
                         }
@@ -194,12 +194,12 @@ namespace EnumOneDrive
                         // and ends the loop for all remaining users.
                         if (m_LicController.GetModuleStatus(m_ModuleId, m_ModuleName) == ModuleStatus.NotSubscribed)
                         {
-                            objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Not subscribed");
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Not subscribed");
                             break;
                         }
                         else if (m_LicController.GetModuleStatus(m_ModuleId, m_ModuleName) == ModuleStatus.Expired)
                         {
-                            objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Modele Experied");
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.SharedDrive, StatusEnum.UserNotSubscribed, "Modele Experied");
                             break;
                         }
                         else
@@ -207,7 +207,7 @@ namespace EnumOneDrive
                             string ErrorMsg = "";
                             // Reaching the item limit skips only this user, and later users are
                             // still checked. The error text returned here is not read.
-                            ItemStatus itemLimitResult = m_LicController.GetItemStatusOnAddItem(m_ModuleId, m_ModuleName, userID.Id, out ErrorMsg);
+                            ItemStatus itemLimitResult = m_LicController.GetItemStatusOnAddItem(m_ModuleId, m_ModuleName, user.Id, out ErrorMsg);
                             if (itemLimitResult == ItemStatus.LimitReached)
                                 continue;
                         }
@@ -215,25 +215,25 @@ namespace EnumOneDrive
                 }
                 // Blocks the calling thread until one of the three slots is free.
                 m_SemaphoreForUsersControl.WaitOne();
-                var udta = Task.Run(async () =>
+                var task = Task.Run(async () =>
                 {
                     try
                     {
-                        objMappingService.UpdateStatus(objJob.Id, userID.Id, TypeEnum.OneDrive, StatusEnum.Backingup, null);
-                        var UID = new User
+                        objMappingService.UpdateStatus(objJob.Id, user.Id, TypeEnum.OneDrive, StatusEnum.Backingup, null);
+                        var objUser = new User
                         {
-                            UserId = userID.Id,
+                            UserId = user.Id,
                             onedesitinatioonpath = objJob.DestinationPath
                         };
 
                         // Create processing task
-                        await UserDrive(UID, objLogger, initialStatus);
+                        await UserDrive(objUser, objLogger, initialStatus);
                         // UserDrive catches its own exceptions and returns normally. A token or
                         // listing error or a stop sets the shared status to Failed or Stopped and
                         // writes the user's record, so the completed status is written only
                         // while it still reads Running.
                         if (initialStatus.Status == "Running")
-                            objMappingService.UpdateStatus(m_jobid, userID.Id, TypeEnum.OneDrive, StatusEnum.UserCompleted, null);
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.OneDrive, StatusEnum.UserCompleted, null);
                         fileProgressStatusService.Write(initialStatus, false);
                     }
                     finally
@@ -246,7 +246,7 @@ namespace EnumOneDrive
                         m_SemaphoreForUsersControl.Release();
                     }
                 });
-                udta.Wait();
+                task.Wait();
             }
         }
         /// <summary>
@@ -255,12 +255,12 @@ namespace EnumOneDrive
         /// is marked Failed and the method returns without touching disk. Any other exception is
         /// logged and swallowed.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus)
+        public async Task UserDrive(User objUser, LogGenerator logger, FileProgressStatus initialStatus)
         {
             string error = "";
             try
             {
-                string userID = UserID.UserId;
+                string userID = objUser.UserId;
                 logger = new LogGenerator(userID, m_jobid);
 
                 // 2. Auth & Token
@@ -278,7 +278,7 @@ namespace EnumOneDrive
                 }
 
                 // 3. Destination Path
-                string destinationPath = UserID.onedesitinatioonpath;
+                string destinationPath = objUser.onedesitinatioonpath;
                 // The folder name is "OneDrive_Backup" plus local time as yyyyMMdd_HHmmss, so
                 // every run gets a new folder. On Windows the \\?\ prefix lets later paths in
                 // this tree exceed the usual length limit.
