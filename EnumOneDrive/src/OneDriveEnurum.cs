@@ -264,11 +264,11 @@ namespace EnumOneDrive
                 logger = new LogGenerator(userID, m_jobid);
 
                 // 2. Auth & Token
-                TokkenHandler _TH = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
+                TokkenHandler objTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
                 // Kept in a field because folder listings and DownloadLargeFileInChunks build
                 // their OneDriveOperations from this field, not from the local variable.
-                m_objTokenHandler = _TH;
-                string token = _TH.GetToken(ref error);
+                m_objTokenHandler = objTokenHandler;
+                string token = objTokenHandler.GetToken(ref error);
                 if (!string.IsNullOrEmpty(error))
                 {
                     logger.WriteLog($"[Error]: {error}", 261, "UserDrive");
@@ -453,7 +453,7 @@ namespace EnumOneDrive
             // requests asynchronous I/O for WriteAsync.
             using (FileStream fileStream = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
             {
-                MOCommunicator.OneDriveOperations _OD = new MOCommunicator.OneDriveOperations(m_objTokenHandler, m_objLogger, m_objExecutionHandler);
+                MOCommunicator.OneDriveOperations objOneDriveOperations = new MOCommunicator.OneDriveOperations(m_objTokenHandler, m_objLogger, m_objExecutionHandler);
 
                 while (downloadedBytes < fileSize)
                 {
@@ -485,7 +485,7 @@ namespace EnumOneDrive
 
 
 
-                    byte[] chunkData = _OD.GetBytesFromFile(userId, fileId, fileSize, downloadedBytes, end, out error);
+                    byte[] chunkData = objOneDriveOperations.GetBytesFromFile(userId, fileId, fileSize, downloadedBytes, end, out error);
 
                     // A null or empty chunk throws with the API error text. The file written so
                     // far stays on disk, and the caller logs the failure.
