@@ -435,12 +435,12 @@ namespace EnumOneDrive
         /// file skips the loop and leaves an empty file. The final length check then compares 0
         /// with 0 and passes.
         /// </summary>
-        public async Task DownloadLargeFileInChunks(string token, string userId, string fileId, string savePath, long fileSize, FileProgressStatus fi)
+        public async Task DownloadLargeFileInChunks(string token, string userId, string fileId, string savePath, long fileSize, FileProgressStatus initialStatus)
         {
             long bytesPerChunk = 10 * 1024 * 1024; // 10MB
             long downloadedBytes = 0;
             string error = "";
-            fi.FileSize = fileSize.ToString();
+            initialStatus.FileSize = fileSize.ToString();
 
             // Ensure directory exists
             string directoryPath = Path.GetDirectoryName(savePath);
@@ -460,8 +460,8 @@ namespace EnumOneDrive
                     long end = Math.Min(downloadedBytes + bytesPerChunk - 1, fileSize - 1);
                     // Progress is written before each chunk is fetched, so it shows bytes already
                     // written, never the chunk now in flight.
-                    fi.UploadedBytes = downloadedBytes.ToString();
-                    fileProgressStatusService.Write(fi, false);
+                    initialStatus.UploadedBytes = downloadedBytes.ToString();
+                    fileProgressStatusService.Write(initialStatus, false);
 
 
 
@@ -475,7 +475,7 @@ namespace EnumOneDrive
                         if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
                             objMappingService.UpdateStatus(m_jobid, userId, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "stopped by user");
-                            fi.Status = "Stopped";
+                            initialStatus.Status = "Stopped";
                             // A stop ends the download as a failure, so the caller neither logs it
                             // as passed nor adds its size to the storage used.
                             throw new OperationCanceledException("stopped by user");
