@@ -306,14 +306,14 @@ namespace EnumOneDrive
         /// with its remaining items. A failing item is logged and the loop moves to the next
         /// sibling.
         /// </summary>
-        public async Task ProcessDriveItems(List<OneDriveOperations.ItemDetails> items, string token, string user, string localPath, LogGenerator logger, FileProgressStatus initialStatus)
+        public async Task ProcessDriveItems(List<OneDriveOperations.ItemDetails> items, string token, string userId, string localPath, LogGenerator logger, FileProgressStatus initialStatus)
         {
             try
             {
                 //checking if user stopped the process
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                 {
-                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "stopped by user");
+                    objMappingService.UpdateStatus(m_jobid, userId, TypeEnum.OneDrive, StatusEnum.UserNotSubscribed, "stopped by user");
                     initialStatus.Status = "Stopped";
                     return;
                 }
@@ -379,7 +379,7 @@ namespace EnumOneDrive
                                 string ErrorMsg = "";
                                 // Outside demo mode, a file that would exceed the allowed storage
                                 // is skipped and the walk moves on to the next item.
-                                if (!m_LicController.isStorageAvailable(m_ModuleId, m_ModuleName, user, item.Size, out ErrorMsg))
+                                if (!m_LicController.isStorageAvailable(m_ModuleId, m_ModuleName, userId, item.Size, out ErrorMsg))
                                 {
                                     continue;
                                 }
@@ -387,10 +387,10 @@ namespace EnumOneDrive
 
                             try
                             {
-                                await DownloadLargeFileInChunks(token, user, item.Id, fileSavePath, item.Size, initialStatus);
+                                await DownloadLargeFileInChunks(token, userId, item.Id, fileSavePath, item.Size, initialStatus);
                                 // Storage use is added only when the download returned without
                                 // throwing. A failed download goes to the catch below instead.
-                                m_LicController.UpdateStorage(m_ModuleId, m_ModuleName, user, item.Size, out string ErrorMsg);
+                                m_LicController.UpdateStorage(m_ModuleId, m_ModuleName, userId, item.Size, out string ErrorMsg);
                                 logger.WriteLog($"Download PASSED: {item.Name}", 450, "ProcessDriveItems");
                             }
                             catch (Exception ex)
@@ -412,10 +412,10 @@ namespace EnumOneDrive
                             string folderError = "";
                             // A listing error is logged, but recursion still runs on whatever list
                             // GetItems returned.
-                            var children = new OneDriveOperations(m_objTokenHandler, logger, m_objExecutionHandler).GetItems(item.Id, user, out folderError);
+                            var children = new OneDriveOperations(m_objTokenHandler, logger, m_objExecutionHandler).GetItems(item.Id, userId, out folderError);
 
                             if (!string.IsNullOrEmpty(folderError)) logger.WriteLog($"[Child API Error]: {folderError}", 372, "ProcessDriveItems");
-                            await ProcessDriveItems(children, token, user, currentFolderPath, logger, initialStatus);
+                            await ProcessDriveItems(children, token, userId, currentFolderPath, logger, initialStatus);
                         }
                     }
                     catch (Exception ex)
