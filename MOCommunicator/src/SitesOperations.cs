@@ -58,9 +58,9 @@ namespace MOCommunicator
 
                             var uri = new Uri(webUrl);
                             string hostname = uri.Host;
-                            string siteName = uri.AbsolutePath.TrimEnd('/');
+                            string sitePath = uri.AbsolutePath.TrimEnd('/');
 
-                            var groupReq = new RestRequest($"/v1.0/sites/{hostname}:{siteName}:/group", Method.Get);
+                            var groupReq = new RestRequest($"/v1.0/sites/{hostname}:{sitePath}:/group", Method.Get);
                             groupReq.AddHeader("Authorization", "Bearer " + token);
                             var groupRes = client.Execute(groupReq);
 
