@@ -206,13 +206,13 @@ namespace MOCommunicator
             var client = new RestSharp.RestClient(CommonAPI.AllConstants.GraphUrl);
             resultList.Add("SiteId: " + siteid);
 
-            string sharepointPath = siteName + "_backup";
-            string DateFormat = DateTime.Now.ToString("yyyyMMdd");
-            // For a siteName of Team, SharepointDE becomes Team_backup_ followed by today's local
+            string backupName = siteName + "_backup";
+            string today = DateTime.Now.ToString("yyyyMMdd");
+            // For a siteName of Team, backupFolderName becomes Team_backup_ followed by today's local
             // date as eight digits, so runs on different days go to different folders.
-            string SharepointDE = sharepointPath + "_" + DateFormat;
+            string backupFolderName = backupName + "_" + today;
 
-            string baseFolder = @"C:\new\" + SharepointDE;
+            string baseFolder = @"C:\new\" + backupFolderName;
 
 
             // Drives
