@@ -367,8 +367,7 @@ namespace MOCommunicator
             GraphRequest.AddNextPages(token, resJson, null, ref pageError);
             if (!string.IsNullOrEmpty(pageError)) Console.WriteLine(pageError);
             // A body without a "value" array, such as an error response, yields an empty list.
-            JToken? page = resJson["value"];
-            if (page == null)
+            if (resJson["value"] == null)
             {
                 return result;
             }
