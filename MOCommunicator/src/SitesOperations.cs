@@ -96,10 +96,10 @@ namespace MOCommunicator
                 {
                     // Prefers the transport exception message and falls back to the response body
                     // when there is none, for example on an HTTP error status.
-                    Error = response?.ErrorException?.Message?.ToString();
+                    Error = response?.ErrorException?.Message;
                     if (string.IsNullOrEmpty(Error))
                     {
-                        Error = response?.Content?.ToString();
+                        Error = response?.Content;
                     }
                 }
             }
