@@ -68,7 +68,7 @@ namespace EnumSharePoint
         /// overwritten by each failure.
         /// </summary>
         private string remark = "";
-        public async Task startBackup(Job obj, LogGenerator objlogger)
+        public async Task startBackup(Job objJob, LogGenerator objlogger)
         {
             try
             {
@@ -77,30 +77,30 @@ namespace EnumSharePoint
             m_ToolVersion = m_LicController.GetLicenceStatus(15);
             
             // A missing destination is only logged, and the job goes on.
-            if (obj.DestinationPath == null)
+            if (objJob.DestinationPath == null)
                 objlogger.WriteLog("Localpath is not selected ", 68, "startBackup");
          
             XmlExecutionStatusService fileStatusService = new XmlExecutionStatusService();
          
-         m_SessionId = obj.SessionId;
-            m_jobId = obj.Id;
+         m_SessionId = objJob.SessionId;
+            m_jobId = objJob.Id;
             m_SrcCred = new Credentials
             {
-                TenantId = obj.SourceCredential.TenantId,
-                ClientId = obj.SourceCredential.ClientId,
-                ClientSecret = obj.SourceCredential.ClientSecret
+                TenantId = objJob.SourceCredential.TenantId,
+                ClientId = objJob.SourceCredential.ClientId,
+                ClientSecret = objJob.SourceCredential.ClientSecret
             };
 
             var executionStatusService = new XmlExecutionStatusService();
-            CExecutionHandlerForBackend executionHandler = new CExecutionHandlerForBackend(executionStatusService, obj.Id);
+            CExecutionHandlerForBackend executionHandler = new CExecutionHandlerForBackend(executionStatusService, objJob.Id);
             // Kept in a field so that ProcessFolder can check for a stop request each time it
             // enters a folder.
             m_objExecutionHandler = executionHandler;
 
             var tasks = new List<Task>();
-            for (int si = 0; si < obj.SitesList.Count; si++)
+            for (int si = 0; si < objJob.SitesList.Count; si++)
             {
-                var site = obj.SitesList[si];
+                var site = objJob.SitesList[si];
                 // An expired trial marks this site with TypeEnum.all and returns on the first
                 // site, so no site is backed up.
                 if(m_ToolVersion == ToolVersion.DemoExpired){
@@ -145,7 +145,7 @@ namespace EnumSharePoint
                     FileId = "",
                     FileName = "",
                     SourcePath= $"SharePoint Site: {site.Id}",
-                    DestinationPath = obj.DestinationPath,
+                    DestinationPath = objJob.DestinationPath,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
                     Type = "Site"
@@ -160,7 +160,7 @@ namespace EnumSharePoint
                         SiteMapping siteMapping = new SiteMapping()
                         {
                             Id = site.Id,
-                            desitnationPath = obj.DestinationPath,
+                            desitnationPath = objJob.DestinationPath,
                             driveId = site.driveId,
                             folderId = site.folderId,
                             fileId = site.fileId
@@ -181,7 +181,7 @@ namespace EnumSharePoint
                         // 🔥 This will run even if exception occurs
 
                         if (initialStatus.Status == "Running")
-                            objMappingService.UpdateStatus(obj.Id, site.Id, TypeEnum.specified, StatusEnum.Done, remark);
+                            objMappingService.UpdateStatus(objJob.Id, site.Id, TypeEnum.specified, StatusEnum.Done, remark);
                         m_SemaphoreForUsersControl.Release();
 
 
