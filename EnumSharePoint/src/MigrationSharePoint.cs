@@ -254,7 +254,7 @@ namespace EnumSharePoint
 
                 // Built once per site, so all its drives share one timestamp folder, giving for
                 // example Dest/sites_backup_2024-01-05_10-30-00/hr/Documents.
-                string fileProgressStatusFolerName = "sites_backup_"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+                string backupFolderName = "sites_backup_"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
                 foreach (var doc in docs)
                 {
                     if (string.IsNullOrEmpty(doc.Item1))
@@ -267,21 +267,21 @@ namespace EnumSharePoint
                     if (site.driveId != null && site.folderId != null && doc.Item1 != site.driveId)
                         continue;
 
-                    string fileProgressStatusPath = GetSafePath(Path.Combine(destinationSiteParent, fileProgressStatusFolerName, siteName), doc.Item2);
+                    string driveLocalPath = GetSafePath(Path.Combine(destinationSiteParent, backupFolderName, siteName), doc.Item2);
 
-                    if (!Directory.Exists(fileProgressStatusPath))
-                        Directory.CreateDirectory(fileProgressStatusPath);
+                    if (!Directory.Exists(driveLocalPath))
+                        Directory.CreateDirectory(driveLocalPath);
 
                     logger.WriteLog($"Processing Drive: {doc.Item2}", 263, "MigrateSite");
                     // When the mapping names both a drive and a folder, that folder is backed up
                     // into the drive's local folder. Otherwise each drive is walked from "root".
                     if (site.driveId != null && site.folderId != null)
                     {
-                        await ProcessFolder(token, site.Id, site.driveId, site.folderId, fileProgressStatusPath, logger, initialStatus);
+                        await ProcessFolder(token, site.Id, site.driveId, site.folderId, driveLocalPath, logger, initialStatus);
                     }
                     else
                     {
-                        await ProcessFolder(token, site.Id, doc.Item1, "root", fileProgressStatusPath, logger, initialStatus);
+                        await ProcessFolder(token, site.Id, doc.Item1, "root", driveLocalPath, logger, initialStatus);
                     }
                     
 
