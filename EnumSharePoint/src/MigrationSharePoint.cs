@@ -314,8 +314,8 @@ namespace EnumSharePoint
                     return; // ✅ Stop execution
                 }
                 fileProgressStatusService.Write(initialStatus, true);
-                var graphClient = new MOCommunicator.SitesOperations();
-                var items = await graphClient.GetSharePointItemsAsync(token, siteid, driveId, folderId);
+                var sitesApi = new MOCommunicator.SitesOperations();
+                var items = await sitesApi.GetSharePointItemsAsync(token, siteid, driveId, folderId);
 
                 // Counts files reached in this folder only and restarts at zero for each subfolder
                 // call.
@@ -373,7 +373,7 @@ namespace EnumSharePoint
                         {
                             // The shared status object is passed in so the download can report
                             // progress into the same record.
-                            await graphClient.DownloadLargeFileInChunks(
+                            await sitesApi.DownloadLargeFileInChunks(
                                     token, driveId, item.Id, filePath, item.Size, initialStatus);
                             
                             done = true;
