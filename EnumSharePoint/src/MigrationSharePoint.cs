@@ -60,7 +60,7 @@ namespace EnumSharePoint
         /// Three slots. Each site takes one before its task starts, and the task's finally returns
         /// it, so a failing site cannot leave a slot held.
         /// </summary>
-        private Semaphore m_SemaphoreForUsersControl = new Semaphore(3, 3);
+        private Semaphore m_SemaphoreForSitesControl = new Semaphore(3, 3);
         private string m_jobId = "";
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
         /// <summary>
@@ -151,7 +151,7 @@ namespace EnumSharePoint
                     Type = "Site"
                 };
                 // Blocks while all three slots are held.
-                m_SemaphoreForUsersControl.WaitOne();
+                m_SemaphoreForSitesControl.WaitOne();
                 var task = Task.Run(async () =>
                 {
 
@@ -182,7 +182,7 @@ namespace EnumSharePoint
 
                         if (initialStatus.Status == "Running")
                             objMappingService.UpdateStatus(objJob.Id, site.Id, TypeEnum.specified, StatusEnum.Done, remark);
-                        m_SemaphoreForUsersControl.Release();
+                        m_SemaphoreForSitesControl.Release();
 
 
                     }
