@@ -80,7 +80,6 @@ namespace EnumSharePoint
             if (objJob.DestinationPath == null)
                 objlogger.WriteLog("Localpath is not selected ", 68, "startBackup");
          
-            XmlExecutionStatusService fileStatusService = new XmlExecutionStatusService();
          
          m_SessionId = objJob.SessionId;
             m_jobId = objJob.Id;
