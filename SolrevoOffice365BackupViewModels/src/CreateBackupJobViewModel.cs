@@ -47,7 +47,7 @@ namespace Solrevo.Office365Backup.ViewModels
         private bool isMicrosoft365DataSelectionVisible = false;
 
         /// <summary>
-        /// The three credential properties are bound to the account popup. Both verification and
+        /// The three credential properties are bound to the account popup. Both VerifyCredentials and
         /// SaveAccount read them, and SaveAccount empties them after a successful save.
         /// </summary>
         public string TenantId
@@ -111,7 +111,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 IsAccountPopupVisible = true;
             });
             CloseAccountPopupCommand = new RelayCommand(() => IsAccountPopupVisible = false);
-            VerifyCredentialsCommand = new RelayCommand(verification);
+            VerifyCredentialsCommand = new RelayCommand(VerifyCredentials);
             SaveAccountCommand = new RelayCommand(SaveAccount);
             CloseBackupTypePopupCommand = new RelayCommand(() => IsBackupTypePopupVisible = false);
             CloseJobCreatedPopupCommand = new RelayCommand(() => IsJobCreatedPopupVisible = false);
@@ -497,7 +497,7 @@ namespace Solrevo.Office365Backup.ViewModels
         /// shown. Exceptions, including those from the token request, are shown in full
         /// in a message box. Nothing is saved here.
         /// </summary>
-        private void verification()
+        private void VerifyCredentials()
         {
             try
             {
