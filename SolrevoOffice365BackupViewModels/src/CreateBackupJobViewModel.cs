@@ -515,8 +515,8 @@ namespace Solrevo.Office365Backup.ViewModels
                     ClientSecret, new LogGenerator(EnumDomainRole.General));
 
                 string outMessage = "";
-                var authResult = tokkenhandler.GetToken(ref outMessage);
-                if (authResult != null)
+                var token = tokkenhandler.GetToken(ref outMessage);
+                if (token != null)
                 {
                     IsConnectionVerified = true;
                     MessageBox.Show("You are Verified User");
@@ -554,7 +554,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     ClientId,
                     ClientSecret,new LogGenerator(EnumDomainRole.General));
                 string outMessage = "";
-                var authResult = tokkenhandler.GetToken(ref outMessage);
+                var token = tokkenhandler.GetToken(ref outMessage);
                 if (string.IsNullOrEmpty(outMessage))
                 {
                     if (CJobConfig.jobDetails == null)
@@ -568,7 +568,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                     // The domain lookup reuses outMessage. A lookup error therefore stops the
                     // repository write, but the account is still added to the list below.
-                    string domain = new OtherOpearations().GetDomainName(authResult, ref outMessage);
+                    string domain = new OtherOpearations().GetDomainName(token, ref outMessage);
                     if (string.IsNullOrEmpty(outMessage) && !string.IsNullOrEmpty(domain))
                     {
                         CJobConfig.jobDetails.SourceCredential.Domain = domain;
