@@ -37,8 +37,6 @@ namespace Solrevo.Office365Backup.ViewModels
         /// </summary>
         private bool isJobCreated = false;
         private string jobName;
-        private string localPath;
-        Job m_objObj = null;
         private bool isAccountPopupVisible;
         private bool isConnectionVerified;
         private bool isBackupTypePopupVisible;
