@@ -536,7 +536,7 @@ namespace Solrevo.Office365Backup.ViewModels
                             // process.
                             task.Run();
                         }
-                        var result = System.Windows.MessageBox.Show("Backup will run immediately.");
+                        System.Windows.MessageBox.Show("Backup will run immediately.");
 
                     }
                     catch (Exception ex)
