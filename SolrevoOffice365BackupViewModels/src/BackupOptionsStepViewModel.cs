@@ -471,15 +471,15 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 try
                 {
-                    var lstOfM365GroupsUserList = m_objMainJob.SitesList.Where(p => p.isSelected == true).ToList();
+                    var lstOfSitesList = m_objMainJob.SitesList.Where(p => p.isSelected == true).ToList();
 
                     if (m_objMainJob.isSitesSelected)
-                        for (int m_i = 0; m_i < lstOfM365GroupsUserList.Count; m_i++)
+                        for (int m_i = 0; m_i < lstOfSitesList.Count; m_i++)
                         {
                             try
                             {
-                                lstOfM365GroupsUserList[m_i].Type = CommonAPI.TypeEnum.SharePoint.ToString();
-                                lstUsersList.Add(lstOfM365GroupsUserList[m_i]);
+                                lstOfSitesList[m_i].Type = CommonAPI.TypeEnum.SharePoint.ToString();
+                                lstUsersList.Add(lstOfSitesList[m_i]);
                             }
                             catch (Exception)
                             {
