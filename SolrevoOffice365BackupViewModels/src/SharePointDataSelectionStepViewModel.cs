@@ -183,10 +183,10 @@ namespace Solrevo.Office365Backup.ViewModels
             var siteNode = new SelectableFolderNode(site.Siteurl);
 
             // Placeholder child
-            var p =  new SelectableFolderNode("Loading...");
+            var placeholder =  new SelectableFolderNode("Loading...");
             // The placeholder gives the node a child, so the tree shows an expander before its
             // drives arrive.
-            siteNode.Children.Add(p);
+            siteNode.Children.Add(placeholder);
             AttachNode(siteNode);
             HierarchyNodes.Add(siteNode);
             // The indexer overwrites any node already stored for this Id instead of throwing.
