@@ -250,11 +250,11 @@ namespace Solrevo.Office365Backup.ViewModels
                 // stay next to real entries.
                 Application.Current.Dispatcher.Invoke(() => rootNode.Children.Clear());
 
-                foreach (var ds in drives)
+                foreach (var drive in drives)
                 {
-                    var driveNode = new SelectableFolderNode(ds.Name) { SiteId = site.Id, DriveId = ds.Id };
+                    var driveNode = new SelectableFolderNode(drive.Name) { SiteId = site.Id, DriveId = drive.Id };
                     driveNode.Children.Add(new SelectableFolderNode("Loading..."));
-                    AttachDriveExpandHandler(driveNode, token, site.Id, ds.Id);
+                    AttachDriveExpandHandler(driveNode, token, site.Id, drive.Id);
                     Application.Current.Dispatcher.Invoke(() => rootNode.Children.Add(driveNode));
                 }
                 UpdateSummary();
@@ -293,12 +293,12 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 Application.Current.Dispatcher.Invoke(() => rootNode.Children.Clear());
 
-                foreach (var ds in drives)
+                foreach (var drive in drives)
                 {
-                    var driveNode = new SelectableFolderNode(ds.Name) { SiteId = site.Id, DriveId = ds.Id,IsChecked=false };
+                    var driveNode = new SelectableFolderNode(drive.Name) { SiteId = site.Id, DriveId = drive.Id,IsChecked=false };
                     driveNode.Children.Add(new SelectableFolderNode("Loading..."));
                     AttachNode(driveNode);
-                    AttachDriveExpandHandler(driveNode, token, site.Id, ds.Id);
+                    AttachDriveExpandHandler(driveNode, token, site.Id, drive.Id);
                     Application.Current.Dispatcher.Invoke(() => rootNode.Children.Add(driveNode));
                 }
                 UpdateSummary();
