@@ -380,7 +380,6 @@ namespace Solrevo.Office365Backup.ViewModels
             var parent = node.Parent;
 
             bool allChecked = parent.Children.All(x => x.IsChecked);
-            bool anyChecked = parent.Children.All(x => !x.IsChecked);
 
             if (allChecked)
                 parent.IsChecked = true;
