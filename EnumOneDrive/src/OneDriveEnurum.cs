@@ -77,7 +77,6 @@ namespace EnumOneDrive
         /// </summary>
         public async Task startBackup(Job objJob, LogGenerator objLogger)
         {
-            // Parallel users are limited by  Parallel setting
             m_jobid = objJob.Id;
 
             // --- Tool (Licencing) Configurations
