@@ -219,11 +219,11 @@ namespace EnumSharePoint
                 // Replaces the logger passed in with one named after the site, so each site's
                 // entries are written separately.
                 logger = new LogGenerator($"{site.Id} Site", "");
-                TokkenHandler tokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
+                TokkenHandler objTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
                 string tokenError = "";
                 // One token per site, reused for every drive listing, folder listing and download
                 // of that site.
-                string token = tokenHandler.GetToken(ref tokenError);
+                string token = objTokenHandler.GetToken(ref tokenError);
                 if (!string.IsNullOrEmpty(tokenError))
                 {
                     logger.WriteLog($"[Error]: Failed to get token {tokenError}", 228, "MigrateSite");
